@@ -10,32 +10,8 @@ using BeldeLix.Console.Traces;
 
 namespace BeldeLix.Console.Solution.Configurators;
 
-public class ApplicationHelper : ConfiguratorHelper
+public partial class ApplicationHelper : ConfiguratorHelper
 {
-    public bool UseBulkDBImport { get; set; }
-
-    public string DbVersion { get; set; }
-
-    public string SqlInstance { get; set; }
-
-    public string RuntimeServer { get; set; }
-
-    public string DatabaseServer { get; set; }
-
-    public string FoldernameToImport { get; set; }
-
-    public string FolderImportData { get; set; }
-
-    public string RemoteFoldersDir { get; set; }
-
-    public string SqlInternalPwd { get; set; }
-
-    public string DatabaseName { get; set; }
-
-    public string FolderdName { get; set; }
-
-    public string FldType { get; set; }
-
     /// <summary>
     /// Imports a data folder in order: valfil check, runtime connection test, table loads in
     /// groups, sequence script on the server and, for Oracle in bulk mode, the dump load. Returns

@@ -22,35 +22,8 @@ namespace BeldeLix.Console.Solution.Configurators
     /// server and runs the main runtime configuration. Each step returns AdxServer.CST_RESPONSE_OK
     /// or the failing response, and callers stop at the first non-OK value.
     /// </summary>
-    public class ApplicationHelper : ConfiguratorHelper
+    public partial class ApplicationHelper : ConfiguratorHelper
     {
-        public string RemoteMainFolderdDir { get; set; }
-
-        public bool BValfil { get; set; }
-
-        private string _MainFldName;
-
-        /// <summary>
-        /// true si l'utilisateur (oracle) existe déjà
-        /// </summary>
-        private bool userAlreadyExists;
-
-        public string RuntimeServer { get; set; }
-
-        /// <summary>
-        /// Only "UNIX" (case-insensitive) selects shell syntax; any other value, including null,
-        /// produces Windows cmd commands.
-        /// </summary>
-        public string RuntimePlatform { get; set; }
-        public string RemoteFoldersDir { get; set; }
-
-        /// <summary>
-        /// When true, the creation script holds no database commands, and X3.new is sent instead of
-        /// the creation script.
-        /// </summary>
-        public bool BUpdate { get; set; }
-        public string DatabaseName { get; set; }
-
         /// <summary>
         /// Writes remote listings of the *.dat files in wRepFilplat and the *.srf files in
         /// wRepFilPlatSys, then copies both into scriptsPath. The first failure of a list or a copy

@@ -17,7 +17,7 @@ namespace BeldeLix.Console.Solution.Configurators
     /// document after every state change. _lstStepText and _lstStepState are parallel arrays
     /// indexed by _nCurrStep.
     /// </summary>
-    public class ApplicationHelper : ConfiguratorHelper
+    public partial class ApplicationHelper : ConfiguratorHelper
     {
         #region solution
 
@@ -33,6 +33,9 @@ namespace BeldeLix.Console.Solution.Configurators
         private string _product;
         private string _MainFldName;
 
+        /// <summary>
+        /// true si l'utilisateur (oracle) existe déjà
+        /// </summary>
         private bool userAlreadyExists;
         private int groupedBy;
 
@@ -128,6 +131,10 @@ namespace BeldeLix.Console.Solution.Configurators
         public string DatabaseServer { get; set; }
 
 
+        /// <summary>
+        /// Only "UNIX" (case-insensitive) selects shell syntax; any other value, including null,
+        /// produces Windows cmd commands.
+        /// </summary>
         public string RuntimePlatform { get; set; }
 
 
@@ -143,6 +150,10 @@ namespace BeldeLix.Console.Solution.Configurators
 
         public string SolutionComment { get; set; }
 
+        /// <summary>
+        /// When true, the creation script holds no database commands, and X3.new is sent instead of
+        /// the creation script.
+        /// </summary>
         public bool BUpdate { get; set; }
 
         public bool BImportFolder { get; set; }
