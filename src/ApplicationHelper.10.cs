@@ -356,7 +356,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		/// </summary>
 		private string CreateSrfFilesPowerShell(string overideSourceFolder,
 												string overrideDestinationExt,
-												string otherOptions)
+												string otherOptions = null)
 		{
 			var sep = AdxAdmSolution.AdxSadfsqCli.PfSeparator;
 			bool haserrors = false;

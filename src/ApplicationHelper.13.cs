@@ -17,6 +17,7 @@ using static BeldeLix.Console.Solution.Configurators.ApplicationHelper;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using static BeldeLix.Console.Comm.SolutionHelper;
+using Databasetype = BeldeLix.Console.Solution.Configurators.ApplicationHelper.DatabaseType;
 using BeldeLix.Console.Common.Filereader.BusinessRules;
 
 namespace BeldeLix.Console.Solution.Configurators
@@ -373,7 +374,7 @@ namespace BeldeLix.Console.Solution.Configurators
         /// Names are lowercased: folder "SEED" with ".sql" gives "_adxseedseq.sql". A null folder
         /// gives "_adxseq", and a null or empty extension gives no suffix.
         /// </summary>
-        private string GetSequenceFilename(string folderName, string @extension) => "_adx" + folderName?.ToLower() + "seq" + (!string.IsNullOrEmpty(@extension)? @extension : "");
+        private string GetSequenceFilename(string folderName, string @extension = null) => "_adx" + folderName?.ToLower() + "seq" + (!string.IsNullOrEmpty(@extension)? @extension : "");
         private string GetListSequencesFilename(string folderName) => "_lstfilseq" + folderName?.ToLower() + ".txt";
         private string GetTestUserFileName(string schemaName, string @extension) => "test_user_" + schemaName?.ToLower() + @extension;
         private string GetFilPlatFileName(string folderName) => "_lstfil" + folderName?.ToLower() + ".txt";
@@ -547,7 +548,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 scriptWriter.Write("for TABLE in ${TABLES}\n");
                 scriptWriter.Write("do\n");
                 scriptWriter.Write($" echo \"{folderToImport}@" + "${TABLE}\"\n");
-                scriptWriter.Write($" rm -f \"{RemoteMainFolderdDir}/FIL/" + "${TABLE}.tra\"  > /dev/null 2>&1\n");
+                scriptWriter.Write($" rm -f \"{wFldDirImport}/FIL/" + "${TABLE}.tra\"  > /dev/null 2>&1\n");
                 scriptWriter.Write($" if [ -f {wFldDirImport}/FIL/" + "${TABLE}.fde ]; then\n");
                 scriptWriter.Write($"  cp -f \"{GetSVGFolderPath("/")}/" + "${TABLE}.sr_\"  " + $"\"{wFldDirImport}/FIL/" + "${TABLE}.srf\"\n");
                 scriptWriter.Write($"  valfil -n {folderToImport} " + "${TABLE}" + $" >> \"{wFldDirImport}/FIL/" + "${TABLE}.tra\" 2>&1\n");

@@ -274,7 +274,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			// Set a client to execute pgm inits		
 			IServer pgmInitsServer = ServerProvider.GetServer(wRuntime.ServerName, Cfg);
 			pgmInitsServer.SetPort(wRuntime.GetStringValue("runtime.adxd.adxport"));
-			using (AdxClient adxCli = new AdxClient(ParentFldNameMain, AdonixUser, AdonixPasswd, language, pgmInitsServer, Cfg))
+			using (AdxClient adxCli = new AdxClient(ParentFldNameMain, LornetroUser, LornetroPasswd, language, pgmInitsServer, Cfg))
 			{
 				strRes = adxCli.Connect();
 				adxCli.SetLongTimeout();
@@ -357,7 +357,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			IServer runtimeServer = ServerProvider.GetServer(runtime.ServerName, Cfg);
 			runtimeServer.SetPort(runtime.GetStringValue("runtime.adxd.adxport"));
 
-			using (AdxClient adxCli = new AdxClient(ParentFldNameMain, AdonixUser, AdonixPasswd, language, runtimeServer, Cfg))
+			using (AdxClient adxCli = new AdxClient(ParentFldNameMain, LornetroUser, LornetroPasswd, language, runtimeServer, Cfg))
 			{
 				// Any nonzero RunMode makes the test client silent.
 				if (Trace.RunMode != 0)
@@ -539,7 +539,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				strRetValue += @"for files in $( find $PWD -name '*.viw' -printf ""%f\n""); ";
 				// For view ABC in folder F this appends: valfil -d F "ABC"; echo Delete view
 				// F."ABC";
-				strRetValue = strRetValue + "do echo $files | sed 's/\\.viw//g' | awk '{print \"valfil -d " + FoldernameToImport + " \\\" $0\\\"; echo Delete view " + FoldernameToImport + ".\\\" $0\\\";\\\" }' >> clean_views.sh ; done" + "\n";
+				strRetValue = strRetValue + "do echo $files | sed 's/\\.viw//g' | awk '{print \"valfil -d " + FoldernameToImport + " \\\"\" $0 \"\\\"; echo Delete view " + FoldernameToImport + ".\\\"\" $0 \"\\\";\" }' >> clean_views.sh ; done" + "\n";
 				strRetValue += @"/bin/sh clean_views.sh" + "\n";
 				if (!Config.GDEBUG)
 					strRetValue += @"rm -f clean_views.sh" + "\n";

@@ -587,7 +587,7 @@ namespace BeldeLix.Console.Solution.Configurators
             if (!isError)
             {
                 TraceHelper.Info("Apache web publication server configured with success.");
-                TraceHelper.Info("Check the url http://" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ":" + HttpPort + "/Adonix_" + SolutionName + "/solution.json");
+                TraceHelper.Info("Check the url http://" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ":" + HttpPort + "/Lornetro_" + SolutionName + "/solution.json");
                 return AdxServer.CST_RESPONSE_OK;
             }
             TraceHelper.Info("Apache web publication server configured with warnings. (LibAdm.ConfigureHttpServer)");

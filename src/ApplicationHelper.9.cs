@@ -281,15 +281,14 @@ namespace BeldeLix.Console.Solution.Configurators
                         wFile.Write(". " + X3RuntimeDir + "/.profile\n");
                         wFile.Write("cd " + svgFolder + "\n");
                         var port = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlport");
-                        wFile.Write("\"" + cmdHelper.GetPSQLCmd() + "\" ");
+                        wFile.Write("PGPASSWORD=$1 \"" + cmdHelper.GetPSQLCmd() + "\" ");
                         wFile.Write("-h " + cmdHelper.GetPostgreSQLDb(DatabaseServer) + " ");
                         // The port option is written only when a port is configured. Otherwise
                         // psql uses its default.
                         wFile.Write(string.IsNullOrEmpty(port) ? "" : " -p " + port + " ");
                         wFile.Write("-U " + cmdHelper.GetAuroraPostgreSQLLogin() + " ");
-                        wFile.Write("-P $1 ");
                         wFile.Write("-d " + SqlBase + " ");
-                        wFile.Write("-i " + adxFolderSeqWithoutExt + ".sql\n");
+                        wFile.Write("-f " + adxFolderSeqWithoutExt + ".sql\n");
                         break;
 
                     #endregion

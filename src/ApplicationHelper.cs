@@ -301,8 +301,8 @@ namespace BeldeLix.Console.Solution.Configurators
                         {
                             case "ORACLE":
                                 {
-                                    OraSid = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.orasid");
-                                    OraDirDat = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.oradirdat");
+                                    OraSid = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.orasid");
+                                    OraDirDat = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.oradirdat");
                                     OraPort = AdxSolution.ComponentDatabase.GetStringValue("database.software.oraport");
                                     // The stored password is encrypted. After this line
                                     // SqlInternalPwd holds the decrypted value.
@@ -313,15 +313,15 @@ namespace BeldeLix.Console.Solution.Configurators
                             case "AZUREPOOL":
                             case "SQLSERVER":
                                 {
-                                    SqlBase = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.sqlbase");
-                                    SqlInstance = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.sqlinstance");
+                                    SqlBase = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase");
+                                    SqlInstance = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlinstance");
                                     SqlInternalPwd = AdxServer.DecryptPasswd(AdxSolution.ComponentDatabase.GetStringValue("database.software.sqlinternalpwd"));
                                     break;
                                 }
 
                             case "AURORAPGSQL":
                                 {
-                                    SqlBase = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.sqlbase");
+                                    SqlBase = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase");
                                     SqlInternalPwd = AdxServer.DecryptPasswd(AdxSolution.ComponentDatabase.GetStringValue("database.software.sqlinternalpwd"));
                                     break;
                                 }
@@ -423,7 +423,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (!DropSolution && BImportFolder)
                 {
                     X3RuntimeHostname = XmlComposantRuntime.SelectSingleNode("/module/component.runtime.servername")?.InnerText;
-                    DatabaseName = AdxSolution.ComponentDatabase.GetStringValue("database.lornetro.sqlbase");
+                    DatabaseName = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase");
 
                     // import folder for sqlserver needs dbhome: take it from the runtime when database.software.dbhome is not set
                     if (string.IsNullOrEmpty(this.DbHome))
@@ -772,7 +772,7 @@ namespace BeldeLix.Console.Solution.Configurators
                         }
                         if (string.IsNullOrEmpty(SqlBase)) // check only after checking database.software.dbhome
                         {
-                            TraceHelper.Warning("Parameter 'database.lornetro.sqlbase' is empty");
+                            TraceHelper.Warning("Parameter 'database.adonix.sqlbase' is empty");
                         }
 
                         // check ODBC datasource
@@ -795,7 +795,7 @@ namespace BeldeLix.Console.Solution.Configurators
                         }
                         if (string.IsNullOrEmpty(SqlBase)) // check only after checking database.software.dbhome
                         {
-                            TraceHelper.Warning("Parameter 'database.lornetro.sqlbase' is empty");
+                            TraceHelper.Warning("Parameter 'database.adonix.sqlbase' is empty");
                         }
                         break;
                 }
