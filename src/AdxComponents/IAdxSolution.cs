@@ -16,5 +16,7 @@ namespace BeldeLix.Console.AdxComponents
         IAdxComponent DefaultMainRuntimeComponent { get; }
         IAdxComponent GetComponentRuntimeMain(string runtimeName, string runtimeHostname);
         void UpdateApplicationComponent(XmlDocument xmlComposantApplication);
+        /// <summary>A copy of the solution.xml document.</summary>
+        XmlDocument ToXml();
     }
 }
