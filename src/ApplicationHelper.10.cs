@@ -87,10 +87,10 @@ namespace BeldeLix.Console.Solution.Configurators
 							case "AURORAPGSQL":
 								// PostgreSQL folds unquoted names to lower case, hence the ToLower
 								// calls. For example, folder DEMO, table ITMMASTER and value 57
-								// give "alter sequence demo.itmmaster_rowid_seq RESTART WITH 57".
+								// give "alter sequence demo.itmmaster_rowid_seq RESTART WITH 57;".
 								var scriptSeqLine = $"alter sequence {FoldernameToImport.ToLower()}"
 													+ $".{table.ToLower()}_rowid_seq"
-													+ $" RESTART WITH {seqVal}" + nextLine;
+													+ $" RESTART WITH {seqVal};" + nextLine;
 								sw.Write(scriptSeqLine);
 								break;
 
