@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 using BeldeLix.Console.AdxComponents;
 using BeldeLix.Console.Comm.Client;
 using BeldeLix.Console.ModulesCommons;
+using BeldeLix.Console.Resources;
 using BeldeLix.Console.Resources.Configuration;
 using BeldeLix.Console.Solution.Configurators;
 using BeldeLix.Console.Traces;
@@ -36,7 +38,7 @@ namespace BeldeLix.Console
             Config cfg = Config.Load();
             Trace.RunMode = Trace.RunningMode.COMMAND_LINE;
             var trace = new MonitoredMemoryTrace();
-            trace.TraceWrited += (sender, e) => System.Console.WriteLine(e.StrMessage);
+            trace.TraceWrited += (sender, e) => System.Console.WriteLine(e.Level + ": " + e.StrMessage);
             Config.GLOBALTRACE = trace;
             try
             {
@@ -52,6 +54,9 @@ namespace BeldeLix.Console
                     helper.NumberOfThreads = threads;
                 }
                 helper.ReadSolutionXml();
+                // the component's local work folder, where the scripts are made before they are sent
+                Directory.CreateDirectory(Path.Combine(ResourceHelper.GetTempDirectory(cfg), "Components",
+                    $"{helper.RuntimeServer}_{helper.FolderdName}_APPLICATION_{helper.FldType}", "Scripts"));
                 if (action == "init")
                     return helper.InitConsole(cfg.GetValue(cfg.GetModuleParameter(ConfigCST.CST_MODULE_RESOURCES_LANG_KEY)) ?? "ENG", null);
                 if (action == "import")
@@ -132,7 +137,10 @@ namespace BeldeLix.Console
                 AdxAdmAdxDatabase = Admin(database.ServerName),
                 RuntimeServer = runtime.ServerName,
                 DatabaseServer = database.ServerName,
+                DatabaseName = database.GetStringValue("database.adonix.sqlbase"),
                 RuntimePlatform = runtime.GetStringValue("component.runtime.platform"),
+                FolderdName = application.Name,
+                FldType = application.Type,
                 BAdxMain = action == "configure" || action == "update",
                 GenerateScripts = action == "configure" || action == "update",
                 BValfil = action != "drop" && action != "init",

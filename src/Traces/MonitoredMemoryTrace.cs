@@ -5,10 +5,13 @@ namespace BeldeLix.Console.Traces
 {
     public class TraceWriteEventArgs : EventArgs
     {
-        public TraceWriteEventArgs(string message)
+        public TraceWriteEventArgs(string level, string message)
         {
+            Level = level;
             StrMessage = message;
         }
+
+        public string Level { get; }
 
         public string StrMessage { get; }
     }
@@ -28,10 +31,9 @@ namespace BeldeLix.Console.Traces
 
         private void Write(string level, string message)
         {
-            string line = level + ": " + message;
             lock (Lines)
-                Lines.Add(line);
-            TraceWrited?.Invoke(this, new TraceWriteEventArgs(line));
+                Lines.Add(level + ": " + message);
+            TraceWrited?.Invoke(this, new TraceWriteEventArgs(level, message));
         }
     }
 
