@@ -141,6 +141,7 @@ namespace BeldeLix.Console
                 RuntimePlatform = runtime.GetStringValue("component.runtime.platform"),
                 FolderdName = application.Name,
                 FldType = application.Type,
+                ApacheDir = application.GetStringValue("application.http.apachedir"),
                 BAdxMain = action == "configure" || action == "update",
                 GenerateScripts = action == "configure" || action == "update",
                 BValfil = action != "drop" && action != "init",
