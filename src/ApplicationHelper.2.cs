@@ -541,7 +541,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			string rep, er;
 			if (BUpdate)
 			{
-				using (StreamWriter sw = new StreamWriter(strFilePath + "\\x3.new", false, Codage_8859_1))
+				using (StreamWriter sw = new StreamWriter(strFilePath + Config.LocalPlatformSep + "x3.new", false, Codage_8859_1))
 				{
 					sw.Write(" ");
 				}
