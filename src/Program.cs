@@ -49,6 +49,7 @@ namespace BeldeLix.Console
                 if (action == "import")
                 {
                     helper.FoldernameToImport = helper.DosDos = argList[3];
+                    helper.ReferenceFolder = helper.ParentFldNameMain;
                     helper.FolderImportData = argList[4];
                     helper.MultiThreadsMode = threads > 0;
                     helper.NumberOfThreads = threads;

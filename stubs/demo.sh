@@ -26,5 +26,5 @@ done
 ADXDIR="$root/adxadmin" PATH="$HOME/.dotnet/tools:$PATH" nohup mono "$here/AdminAgent/bin/Debug/net48/AdminAgent.exe" "$port" \
     > "$root/agent.log" 2>&1 < /dev/null &
 echo $! > "$root/agent.pid"
-sh "$root/runtime/bin/adxdstart" 17000
+APPLIDIR="$root/folders" sh "$root/runtime/bin/adxdstart" 17000
 sleep 1
