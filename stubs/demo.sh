@@ -15,6 +15,10 @@ mkdir -p "$root"
 cp -r "$here/demo/." "$here/runtime" "$root/"
 mkdir -p "$root/folders/X3_PUB" "$root/folders/X3/FIL" "$root/runtime/tmp"
 sed -i "s#@ROOT@#$root#g" "$root/adxadmin/"*.xml "$root/solutions/DEMO/solution.xml" "$root/apache/conf/httpd.conf"
+# DEMOBI: the same solution with a BI application
+mkdir "$root/solutions/DEMOBI"
+sed 's/name="DEMO"/name="DEMOBI"/; s/name="X3APP" type="X3"/name="BIAPP" type="BI"/' "$root/solutions/DEMO/solution.xml" \
+    > "$root/solutions/DEMOBI/solution.xml"
 for stub in AdminAgent RuntimeListener; do
     [ -f "$here/$stub/bin/Debug/net48/$stub.exe" ] || dotnet build -v q "$here/$stub" >/dev/null
 done
