@@ -95,7 +95,7 @@ namespace BeldeLix.Console
         /// Reads the solution from the host's list and fills an ApplicationHelper from its
         /// components; null when the host does not list it.
         /// </summary>
-        private static ApplicationHelper ReadSolution(string host, string name, string action, Config cfg, MonitoredMemoryTrace trace)
+        internal static ApplicationHelper ReadSolution(string host, string name, string action, Config cfg, MonitoredMemoryTrace trace)
         {
             var admins = new Dictionary<string, IAdxAdmin>();
             IAdxAdmin Admin(string hostName)

@@ -1,0 +1,11 @@
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ConsoleTests
+{
+    [CollectionDefinition("demo host")]
+    public class DemoHostCollection
+    {
+    }
+}
