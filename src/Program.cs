@@ -38,7 +38,11 @@ namespace BeldeLix.Console
             Config cfg = Config.Load();
             Trace.RunMode = Trace.RunningMode.COMMAND_LINE;
             var trace = new MonitoredMemoryTrace();
-            trace.TraceWrited += (sender, e) => System.Console.WriteLine(e.Level + ": " + e.StrMessage);
+            trace.TraceWrited += (sender, e) =>
+            {
+                if (e.Level != "DEBUG" || Config.GDEBUG)
+                    System.Console.WriteLine(e.Level + ": " + e.StrMessage);
+            };
             Config.GLOBALTRACE = trace;
             try
             {
