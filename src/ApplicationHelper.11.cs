@@ -334,6 +334,8 @@ public partial class ApplicationHelper : ConfiguratorHelper
                         command = command + "set ORACLE_HOME=" + stringValue + "\r\n";
                         command = command + "set PATH=" + stringValue + "\\bin;%PATH%\r\n";
                     }
+                    // Second choice: a Data Pump file named after the target folder.
+                    text2 = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + FoldernameToImport;
                     text = AdxAdmSolution.AdxSadfsqCli.IsFileExist(text2 + ".pdmp");
                     if (text == AdxServer.CST_RESPONSE_OK)
                     {
@@ -343,7 +345,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
                         // impdp reads dump files only through an Oracle directory object. One
                         // named <FoldernameToImport>_<FolderImportData> is created over the remote
                         // folder by a temporary script, which is deleted afterwards.
-                        AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql", "create directory " + FoldernameToImport + "_" + FolderImportData + " as '" + remoteSVGFolder + "';\r\nexit;");
+                        AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql", "create or replace directory " + FoldernameToImport + "_" + FolderImportData + " as '" + remoteSVGFolder + "';\r\nexit;");
                         AdxAdmSolution.AdxSadfsqCli.RunCmd(command + "sqlplus -L " + oracleSystemLogin + "/" + oracleSystemPwd + " @" + AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + "\\dirsql.sql", out stdout, out stderr);
                         AdxAdmSolution.AdxSadfsqCli.DelFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql");
                         // content=DATA_ONLY loads rows only, so the tables must already exist in
@@ -369,7 +371,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
                         {
                             TraceHelper.Info("Found dump file " + text2 + " (LibAdm.RunValfilImportFolderNT)");
                             text2 = stdout;
-                            AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql", "create directory " + FoldernameToImport + "_" + FolderImportData + " as '" + remoteSVGFolder + "';\r\nexit;");
+                            AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql", "create or replace directory " + FoldernameToImport + "_" + FolderImportData + " as '" + remoteSVGFolder + "';\r\nexit;");
                             AdxAdmSolution.AdxSadfsqCli.RunCmd(command + "sqlplus -L " + oracleSystemLogin + "/" + oracleSystemPwd + " @" + AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + "\\dirsql.sql", out stdout, out stderr);
                             AdxAdmSolution.AdxSadfsqCli.DelFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql");
                             // The source schema is the file name up to the first dot: "SRC.pdmp"

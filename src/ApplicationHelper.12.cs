@@ -569,7 +569,7 @@ namespace BeldeLix.Console.Solution.Configurators
                     var posIndex = Convert.ToInt32(strLongPath[0]);
                     var posData = Convert.ToInt32(strLongPath[1]);
                     var posStart = posIndex + posData;
-                    if (posStart > 0 && strLongPath.Length > posStart) {
+                    if (posStart > 0 && strLongPath.Length >= 2 + posStart) {
                         strLongPath = strLongPath.Substring(2 + posStart);
                     }
 

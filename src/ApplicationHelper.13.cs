@@ -163,6 +163,8 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 if (DbType?.ToUpper() != $"{Databasetype.AURORAPGSQL}")
                 {
+                    AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
+                    SetTableSpaceLogging("Logging");
                     return "ERR_VALFIL";
                 }
                 TraceHelper.Error(@$"{checkResult} - TODO: POSTGRESQL => We ignore the ERR_VALFIL on {Databasetype.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
@@ -171,6 +173,7 @@ namespace BeldeLix.Console.Solution.Configurators
             resultCheck = LaunchScriptSequencesUnix(UnixSp, wRepFilplat);
             if (resultCheck != AdxServer.CST_RESPONSE_OK)
             {
+                SetTableSpaceLogging("Logging");
                 return resultCheck;
             }
 

@@ -86,7 +86,7 @@ namespace BeldeLix.Console.Solution.Configurators
                                 // named <folder>_<FolderImportData> is created over wRepFilplat
                                 // before the import runs. This sqlplus run is separate from the
                                 // import script, and its result is not checked.
-                                AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql", "create directory " + FoldernameToImport + "_" + FolderImportData + " as '" + wRepFilplat + "';\r\n" + "exit;");
+                                AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql", "create or replace directory " + FoldernameToImport + "_" + FolderImportData + " as '" + wRepFilplat + "';\r\n" + "exit;");
                                 AdxAdmSolution.AdxSadfsqCli.RunCmd(scriptHeader + "sqlplus -L " + oracleLogin + "/" + oraclepwd + " @" + AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + "/dirsql.sql", out stdOut, out stdErr);
                                 AdxAdmSolution.AdxSadfsqCli.DelFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql");
 
@@ -125,7 +125,7 @@ namespace BeldeLix.Console.Solution.Configurators
                                     // object, so the bare name replaces the full path here.
                                     importFileName = stdOut;
 
-                                    AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql", "create directory " + FoldernameToImport + "_" + FolderImportData + " as '" + wRepFilplat + "';\n" + "exit;");
+                                    AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql", "create or replace directory " + FoldernameToImport + "_" + FolderImportData + " as '" + wRepFilplat + "';\n" + "exit;");
                                     AdxAdmSolution.AdxSadfsqCli.RunCmd(scriptHeader + "sqlplus -L " + oracleLogin + "/" + oraclepwd + " @" + AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql", out stdOut, out stdErr);
                                     AdxAdmSolution.AdxSadfsqCli.DelFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + wdirsep + "dirsql.sql");
 
@@ -236,7 +236,7 @@ namespace BeldeLix.Console.Solution.Configurators
                         case "ORACLE":
                             // The Data Pump log lives in the Oracle DATA_PUMP_DIR, not in lf. For
                             // a classic imp run, the output is in lf instead.
-                            TraceHelper.Warning(@"Please check logfile DATA_PUMP_DIR:" + FoldernameToImport + ".log");
+                            TraceHelper.Warning(importFileName.EndsWith(".pdmp") ? @"Please check logfile DATA_PUMP_DIR:" + FoldernameToImport + ".log" : @"Please check file " + lf + ". (LibAdm.RunValfilImportFolderUnixFromDump)");
                             break;
                         case "AZUREPOOL":
                         case "SQLSERVER":
@@ -530,7 +530,7 @@ namespace BeldeLix.Console.Solution.Configurators
         /// records the imported folder as that folder's history folder. The result is uploaded as
         /// PARAM.tmp.
         /// </summary>
-        private string UpdateHistFolderDefInParamIni()
+        private string UpdateHistFolderDefInParamIni(SolutionHelper solutionHelper)
         {
             string wRepWrk = GetLocalTempScriptPath(false);
             const string winilogname = "";
@@ -547,13 +547,12 @@ namespace BeldeLix.Console.Solution.Configurators
 
             try
             {
-                // This reads with the system ANSI code page, while the StreamWriter below defaults
-                // to UTF-8 without BOM. Non-ASCII characters in other entries are therefore
-                // re-encoded, and the UTF-8 choice made in CreateFolderDefInParamIni is not
-                // applied here.
-                using (StreamReader sr = new StreamReader(wRepWrk + Config.LocalPlatformSep + @"PARAM.ini", System.Text.Encoding.Default))
+                // The same encoding as CreateFolderDefInParamIni, for reading and writing, so
+                // untouched lines keep their bytes.
+                Encoding encoding = solutionHelper.RuntimeSuperiorOrEqualsToR095() ? Encoding.UTF8 : Encoding.Default;
+                using (StreamReader sr = new StreamReader(wRepWrk + Config.LocalPlatformSep + @"PARAM.ini", encoding))
                 {
-                    using (StreamWriter sw = new StreamWriter(System.Convert.ToString(wRepWrk + Config.LocalPlatformSep + @"PARAM.tmp")))
+                    using (StreamWriter sw = new StreamWriter(System.Convert.ToString(wRepWrk + Config.LocalPlatformSep + @"PARAM.tmp"), false, encoding))
                     {
                         sw.NewLine = "\n"; // on set la valeur ici on a la main sur le fonctionnement NewLine
                         string lp;

@@ -63,7 +63,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				else if (HistoOnly)
 				{
 					// Update viewers only
-					err = UpdateHistFolderDefInParamIni();
+					err = UpdateHistFolderDefInParamIni(solutionHelper);
 					if (err != AdxServer.CST_RESPONSE_OK)
 					{
 						TraceHelper.Error("Error while creating file PARAM.tmp : " + err + ". (LibAdm.CreateFolderDef)");

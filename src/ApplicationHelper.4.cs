@@ -41,7 +41,7 @@ namespace BeldeLix.Console.Solution.Configurators
             if (AdxAdmSolution.Platform == ConfigCST.CST_UNIX)
             {
                 wBuffer = "#!/bin/sh\n";
-                wBuffer = ". " + envpath + "\n";
+                wBuffer += ". " + envpath + "\n";
                 // PGPASSWORD lets psql log in without prompting.
                 wBuffer += "export PGPASSWORD=\"" + SqlInternalPwd + "\"\n";
             }
@@ -640,13 +640,14 @@ ORDER BY
                         break;
                     case "AURORAPGSQL":
                         execRetVal = solutionHelper.CreateAdxFile(ParentFldNameMain, solutionHelper.GetAuroraDbFolderPwd(), TraceHelper);
-                        execRetVal = GeneratePgsFiles(@"\");
+                        if (execRetVal == AdxServer.CST_RESPONSE_OK)
+                            execRetVal = GeneratePgsFiles(@"\");
                         break;
                 }
 
             }
 
-            return "OK";
+            return execRetVal;
         }
 
         private string GetCreateUserScriptName(string folderName)

@@ -108,8 +108,8 @@ namespace BeldeLix.Console.Solution.Configurators
 
         private string GetValFilMainCommandsUnix(string folderToImport, string filplatDir, string wFldDirImport, List<string> tableList , string groupName, bool importData = true)
         {
-            // groupName may be final tableName if there is only one table in the group
-            if (string.IsNullOrEmpty(groupName) && tableList.Count == 1)
+            // groupName is the table name when there is only one table in the group, as in GetGroupName
+            if (tableList.Count == 1)
             {
                 groupName = tableList[0];
             }
@@ -511,7 +511,8 @@ namespace BeldeLix.Console.Solution.Configurators
                     TraceHelper.Warning($"Retrying as sudoer ({AdxAdmAdxInstall.AdxSadfsqCli.GetExecutionUser()})...");
                     wResu = AdxAdmAdxInstall.AdxSadfsqCli.CopyFile(httpdConfFilePath, sysHttpdConfFilePath);
                     string strOut, strErr;
-                    wResu = AdxAdmAdxInstall.AdxSadfsqCli.RunUnixCmd($"cp \"{sysHttpdConfFilePath}\" \"{apacheConfigFilePath}\"", true, out strOut, out strErr);
+                    if (wResu == AdxServer.CST_RESPONSE_OK)
+                        wResu = AdxAdmAdxInstall.AdxSadfsqCli.RunUnixCmd($"cp \"{sysHttpdConfFilePath}\" \"{apacheConfigFilePath}\"", true, out strOut, out strErr);
                 }
                 if (wResu != AdxServer.CST_RESPONSE_OK)
                 {

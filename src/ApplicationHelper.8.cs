@@ -113,6 +113,7 @@ namespace BeldeLix.Console.Solution.Configurators
                     bWarning = true;
                 }
             }
+            sErrorString = string.Empty;
             sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(
                 RemoteMainFolderdDir+ AdxAdmSolution.AdxSadfsqCli.PfSeparator + ".passwd");
             if (sRet != AdxServer.CST_RESPONSE_OK || !string.IsNullOrEmpty(sErrorString))
@@ -190,6 +191,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 //***************************************************************************
                 //* Delete X3.new file
                 //***************************************************************************
+                sErrorString = string.Empty;
                 sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(
                     RemoteMainFolderdDir 
                     + AdxAdmSolution.AdxSadfsqCli.PfSeparator 
@@ -627,8 +629,8 @@ namespace BeldeLix.Console.Solution.Configurators
                             break;
                         case "AURORAPGSQL":
                             string cr_dos3 = RunVerifSchemaBase(FoldernameToImport);
-                            // Only OK and ERR_USER_CREATION are handled. Any other result writes
-                            // no command and does not stop generation.
+                            // Only OK and ERR_USER_CREATION go on. Any other result stops generation,
+                            // as for the other types.
                             if (cr_dos3?.ToUpper() == AdxServer.CST_RESPONSE_OK)
                             {
                                 userAlreadyExists = true;
@@ -654,6 +656,13 @@ namespace BeldeLix.Console.Solution.Configurators
                                            "\"%2\" ";
                                         
                                 streamBat.WriteLine(cr_dos4);
+                            }
+                            else
+                            {
+                                TraceHelper.Error("Error While detecting storage existence For folder "
+                                                  + FoldernameToImport + "  " + cr_dos3
+                                                  + ". (LibAdm.GenScriptsImportFolderNT)");
+                                return cr_dos3;
                             }
                             break;
 

@@ -542,6 +542,7 @@ namespace BeldeLix.Console.Solution.Configurators
                             case "AZUREPOOL":
                             case "SQLSERVER":
                             case "AURORAPGSQL":
+                            default:
                                 lstSteps.Add("Database admin user creation");
                                 break;
                         }

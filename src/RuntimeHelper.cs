@@ -450,12 +450,9 @@ namespace BeldeLix.Console.Solution.Configurators
                 {
                     // Copy file to a location
                     string regFileName = $@"{AdxAdmAdxInstall.AdxSadfsqCli.AdxDirTmp}\regfileEnv.reg";
-                    // An existing regfileEnv.reg is not overwritten, so a file left by an earlier
-                    // run stays in place and may not match the values built this time.
-                    if (AdxAdmAdxInstall.AdxSadfsqCli.IsFileExist(regFileName) != AdxServerClient.CST_RESPONSE_OK)
-                    {
-                        AdxAdmAdxInstall.AdxSadfsqCli.PutFile(regFileName, ftxt.ToString(), AdxServerClient.ENCODING_UTF_8);
-                    }
+                    // A regfileEnv.reg left by an earlier run is overwritten with the values built
+                    // this time.
+                    AdxAdmAdxInstall.AdxSadfsqCli.PutFile(regFileName, ftxt.ToString(), AdxServerClient.ENCODING_UTF_8);
 
                     TraceHelper.Warning("RestrictedMode: ignore error");
                     TraceHelper.Warning($"WARNING: Please launch manually this command to import entries in your registry:{Config.LocalPlatformBr}reg import {regFileName}{Config.LocalPlatformBr}");
@@ -731,11 +728,11 @@ namespace BeldeLix.Console.Solution.Configurators
             string linea = $"{X3RuntimeName}    {X3RuntimePort}/tcp    #Sage X3 Solution" + AdxSolution.Name + hostSeparator;
             bool alreadyIn = false;
             bool contrapuesta = false;
-            // The copy is written in ISO-8859-1, while the download is read with StreamReader's
-            // default encoding, UTF-8. Non-ASCII bytes in the original file can therefore change.
+            // The download is read and the copy written in ISO-8859-1, so every byte of the
+            // original file is kept.
             using (StreamWriter txtf = new StreamWriter(workfolder + Config.LocalPlatformSep + "servicesnew", false, System.Text.Encoding.GetEncoding("ISO-8859-1")))
             {
-                using (StreamReader txti = new StreamReader(workfolder + Config.LocalPlatformSep + "services"))
+                using (StreamReader txti = new StreamReader(workfolder + Config.LocalPlatformSep + "services", System.Text.Encoding.GetEncoding("ISO-8859-1")))
                 {
                     string line = txti.ReadLine();
                     while (line != null)

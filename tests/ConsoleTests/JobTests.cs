@@ -92,6 +92,24 @@ namespace ConsoleTests
         }
 
         [Fact]
+        public void ImportRerunStartsFromFreshTracesAndDropsTheFolderViews()
+        {
+            Assert.Equal(0, DemoHost.Start("localhost", "DEMO", "configure").Exit);
+            Assert.Equal(0, DemoHost.Start("localhost", "DEMO", "import", "SEED", "SVG").Exit);
+            File.WriteAllText(DemoHost.Root + "/folders/SEED/FIL/SORDER.tra", "Error: line of the earlier load\n");
+            File.WriteAllText(DemoHost.Root + "/folders/SEED/FIL/OLDVIEW.viw", "");
+            File.WriteAllText(DemoHost.Root + "/folders/SEED/FIL/OLDVIEW.srf", "");
+
+            var (exit, output) = DemoHost.Start("localhost", "DEMO", "import", "SEED", "SVG");
+
+            Assert.Equal(0, exit);
+            Assert.Contains("[ok] Folder import SEED : Data loading into database x3demo", output);
+            Assert.DoesNotContain("earlier load", output);
+            Assert.DoesNotContain("Error launching database cleaning script file", output);
+            Assert.Null(DemoHost.Text("/folders/SEED/FIL/OLDVIEW.srf"));
+        }
+
+        [Fact]
         public void InitStartsTheStoppedRuntimeAndInitialisesTheSupervisor()
         {
             Assert.Equal(0, DemoHost.Start("localhost", "DEMO", "configure").Exit);
