@@ -53,7 +53,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
             return errorMsg;
         }
         // Table space logging is switched off for the load and set back to "Logging" before the
-        // successful returns below.
+        // returns below that follow a failed load, a failed dump or sequence script, or success.
         SetTableSpaceLogging("Nologging");
         TraceHelper.Info("Loading " + DbType + " database '" + DatabaseName + "' (" + db.GetSqlInstanceString(DatabaseServer, SqlInstance) + ") from " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + " " + (UseBulkDBImport ? "  (Native dump mode)" : " (Standard SVG mode)") + " ... ");
         // Group loads may run long. The default timeout is restored before the sequence script is
@@ -109,6 +109,8 @@ public partial class ApplicationHelper : ConfiguratorHelper
         TraceHelper.Info($"{num:0000}/{num2:0000} tables loaded - {num4:00}%  - End of database load. (LibAdm.RunValfilImportFolderNT)");
         if (generalError == SolutionHelper.ErrorLevel.ERROR)
         {
+            AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
+            SetTableSpaceLogging("Logging");
             return "ERR_VALFIL";
         }
         string sequenceFilename = GetSequenceFilename(FoldernameToImport);
@@ -120,6 +122,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
                 error = ImportCreateSequencesScriptAndDumpOracleNT(localTempPath, sequenceFilename, ref dbDumpFile, logFile, ref logImpcmd);
                 if (error != AdxServer.CST_RESPONSE_OK)
                 {
+                    SetTableSpaceLogging("Logging");
                     return error;
                 }
                 break;
@@ -204,6 +207,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
                 // Passwords are masked before the command is logged.
                 TraceHelper.Debug("Command failed: " + command.Replace(db.GetOracleSystemPwd(), "<hidden>").Replace(SqlInternalPwd, "<hidden>") + "  Error: " + stderr);
             }
+            SetTableSpaceLogging("Logging");
             return error;
         }
         TraceHelper.Info("Execution of " + sequenceFilename + ".bat done.");
@@ -233,6 +237,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
                 {
                     TraceHelper.Error("Error while loading data from dump file " + dbDumpFile + ": " + error + ". (LibAdm.RunValfilImportFolderNT)" + Config.LocalPlatformBr + stderr);
                     TraceHelper.Error("Please check file " + logFile + " on " + componentRuntimeMain.ServerName + ". ");
+                    SetTableSpaceLogging("Logging");
                     return error;
                 }
             }

@@ -129,15 +129,16 @@ namespace BeldeLix.Console.Solution.Configurators
 			  if (RuntimePlatform?.ToUpper() == "UNIX" && !AdxAdmSolution.AdxSadfsqCli.GetExecutionUser().Equals("root"))
 			  {
 				  TraceHelper.Warning("Retrying as sudoer (" + AdxAdmAdxInstall.AdxSadfsqCli.GetExecutionUser() + ")...");
-				  // This result is replaced by the cp result on the next call, so only the cp
-				  // outcome reaches the check below.
+				  // The cp runs only when this copy succeeded, and its result then reaches the
+				  // check below.
 				  wReturn = AdxAdmAdxInstall.AdxSadfsqCli.CopyFile(wLocalHttpdConfFile, wRuntimeTmpDir);
 
 				  string wResult;
 				  string wError;
 				  // Each single quote becomes '\'' so that quoted paths survive the shell. For
 				  // example, /opt/a'b becomes '/opt/a'\''b'.
-				  wReturn = AdxAdmAdxInstall.AdxSadfsqCli.RunUnixCmd("cp" + " '" + wRuntimeTmpDir.Replace("'", "'\\''") + "' '" + wRemoteHttpdConfFile.Replace("'", "'\\''") + "'", true, out wResult, out wError);
+				  if (wReturn == AdxServer.CST_RESPONSE_OK)
+					  wReturn = AdxAdmAdxInstall.AdxSadfsqCli.RunUnixCmd("cp" + " '" + wRuntimeTmpDir.Replace("'", "'\\''") + "' '" + wRemoteHttpdConfFile.Replace("'", "'\\''") + "'", true, out wResult, out wError);
 			  }
 
 			  // On Windows, or when running as root, no retry happens, so the failed CopyFile
