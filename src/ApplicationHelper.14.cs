@@ -111,7 +111,9 @@ namespace BeldeLix.Console.Solution.Configurators
                                     TraceHelper.Error(stdOut);
                                     TraceHelper.Error(stdErr);
                                     // Every early return restores the default remote command
-                                    // timeout, just as the normal path does below.
+                                    // timeout, just as the normal path does below. The one caller,
+                                    // RunValfilImportFolderUnix, switches the tablespaces back to
+                                    // Logging after every return.
                                     AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
                                     return "ERR_DATABASE_DUMP_FILE";
                                 }
