@@ -21,8 +21,8 @@ namespace BeldeLix.Console.Solution.Configurators
             // Fixed backslash because this path targets a Windows server. The Unix variant takes
             // the separator from the server client.
             string pfSep = "\\";
-            string remoteFilPlatDir = RemoteMainFolderdDir + pfSep + "FILPLAT";
-            string remoteFilPlatSysDir = RemoteMainFolderdDir + pfSep + "FILPLATSYS";
+            string remoteFilPlatDir = RemoteMainFolderDir + pfSep + "FILPLAT";
+            string remoteFilPlatSysDir = RemoteMainFolderDir + pfSep + "FILPLATSYS";
             string adxCreateX3 = GetCreateUserScriptName(ParentFldNameMain);
             SolutionHelper solHelper = new SolutionHelper(AdxSolution, XmlComposantRuntime, Cfg);
 
@@ -87,8 +87,8 @@ namespace BeldeLix.Console.Solution.Configurators
 			{
 				// 1ère actions obligatoires, ces fichiers doivent être créés car ils sont attendus par X3 pour se lancer.
 				string argCmd;
-				argCmd = "type NUL > \"" + RemoteMainFolderdDir + "\\.users\"\r\n";
-				argCmd = argCmd + "type NUL > \"" + RemoteMainFolderdDir + "\\.passwd\"\r\n";
+				argCmd = "type NUL > \"" + RemoteMainFolderDir + "\\.users\"\r\n";
+				argCmd = argCmd + "type NUL > \"" + RemoteMainFolderDir + "\\.passwd\"\r\n";
 
 				string retVal, rep, er;
 				retVal = AdxAdmSolution.AdxSadfsqCli.RunCmd(argCmd, out rep, out er);
@@ -129,7 +129,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				sw.WriteLine("REM Usage : " + adxCreateX3 + ".sh [system password]" + " [SYSDBA password]" + " [Db Folder password]");
 				sw.WriteLine("REM");
 				sw.WriteLine("Call \"" + X3RuntimeDir + "\\bin\\env.bat\"");
-				sw.WriteLine("Cd \"" + RemoteMainFolderdDir + "\\FIL\"");
+				sw.WriteLine("Cd \"" + RemoteMainFolderDir + "\\FIL\"");
 				sw.WriteLine(" ");
 
 				sw.WriteLine("Rem *****************************************************");
@@ -214,7 +214,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		private string GenerationScriptsAppliNTCrUsrBatSQLServer(string scriptsPath, string pfSep, string adxCreateX3, SolutionHelper solutionHelper)
 		{
 			// The trailing backslash lets the .end file name be appended directly.
-			string remoteFilPlatDir = RemoteMainFolderdDir + "\\FILPLAT" + "\\";
+			string remoteFilPlatDir = RemoteMainFolderDir + "\\FILPLAT" + "\\";
 
 			string strPath = scriptsPath + Config.LocalPlatformSep + adxCreateX3 + ".bat";
 			using (StreamWriter sw = new StreamWriter(strPath, false, Codage_8859_1))
@@ -375,9 +375,9 @@ namespace BeldeLix.Console.Solution.Configurators
 				File.Delete(strPath);
 
 			// Récupération du X3APPLI.ini depuis le Runtime remote (récupération du fichier et modification de ce qui est nécessaire puis écriture en local)
-            if (AdxAdmSolution.AdxSadfsqCli.GetFile(RemoteMainFolderdDir + pfSep + "X3APPLI.ini", strPath)?.ToUpper() == AdxServer.CST_RESPONSE_OK)
+            if (AdxAdmSolution.AdxSadfsqCli.GetFile(RemoteMainFolderDir + pfSep + "X3APPLI.ini", strPath)?.ToUpper() == AdxServer.CST_RESPONSE_OK)
 			{
-				TraceHelper.Info("File '" + RemoteMainFolderdDir + pfSep + "X3APPLI.ini" + "' retrieved from '" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + "'. (LibAdm.GenerationScriptsX3AppliCreateX3APPLIini)");
+				TraceHelper.Info("File '" + RemoteMainFolderDir + pfSep + "X3APPLI.ini" + "' retrieved from '" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + "'. (LibAdm.GenerationScriptsX3AppliCreateX3APPLIini)");
 			}
 			else
 			{
@@ -408,14 +408,14 @@ namespace BeldeLix.Console.Solution.Configurators
 							return "ERR_UNKNOWN_DATABASE_TYPE";
 					}
 
-					swADXCfg.WriteLine(ParentFldNameMain + "#" + RuntimeServer + "#" + X3RuntimePort + "#" + RemoteMainFolderdDir + "#" + strCr + "#" + "X73" + "#" + ParentFldNameMain + "#" + strBaseName + "#" + "" + "#" + "" + "#" + "" + "#" + "" + "#" + "");
+					swADXCfg.WriteLine(ParentFldNameMain + "#" + RuntimeServer + "#" + X3RuntimePort + "#" + RemoteMainFolderDir + "#" + strCr + "#" + "X73" + "#" + ParentFldNameMain + "#" + strBaseName + "#" + "" + "#" + "" + "#" + "" + "#" + "" + "#" + "");
 				}
 				finally
 				{
 					if (swADXCfg != null)
 						((IDisposable) swADXCfg).Dispose();
 				}
-				TraceHelper.Info("Creation of '" + RemoteMainFolderdDir + pfSep + "X3APPLI.ini" + "' done.");
+				TraceHelper.Info("Creation of '" + RemoteMainFolderDir + pfSep + "X3APPLI.ini" + "' done.");
 			}
 			return AdxServer.CST_RESPONSE_OK;
 		}
@@ -511,8 +511,8 @@ namespace BeldeLix.Console.Solution.Configurators
 			string strFilePath = GetLocalTempScriptPath(false);
 
 			string pfSepUnix = AdxAdmSolution.AdxSadfsqCli.PfSeparator;
-			string remoteFilPlatDir = RemoteMainFolderdDir + pfSepUnix + "FILPLAT";
-			string remoteFilPlatSysDir = RemoteMainFolderdDir + pfSepUnix + "FILPLATSYS";
+			string remoteFilPlatDir = RemoteMainFolderDir + pfSepUnix + "FILPLAT";
+			string remoteFilPlatSysDir = RemoteMainFolderDir + pfSepUnix + "FILPLATSYS";
 			string adxCreateX3 = GetCreateUserScriptName(ParentFldNameMain);
 			SolutionHelper solHelper = new SolutionHelper(AdxSolution, XmlComposantRuntime, Cfg);
 
@@ -549,8 +549,8 @@ namespace BeldeLix.Console.Solution.Configurators
 			else
 			{
 				// 1ère actions obligatoires, ces fichiers doivent être créés car ils sont attendus par X3 pour se lancer.
-				argCmd = "touch " + RemoteMainFolderdDir + "/.users\n";
-				argCmd = argCmd + "touch " + RemoteMainFolderdDir + "/.passwd\n";
+				argCmd = "touch " + RemoteMainFolderDir + "/.users\n";
+				argCmd = argCmd + "touch " + RemoteMainFolderDir + "/.passwd\n";
 				retVal = AdxAdmSolution.AdxSadfsqCli.RunCmd(argCmd, out rep, out er);
 				if (retVal != AdxServer.CST_RESPONSE_OK || er != string.Empty)
 				{

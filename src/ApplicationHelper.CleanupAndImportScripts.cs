@@ -37,11 +37,11 @@ namespace BeldeLix.Console.Solution.Configurators
             switch (Strings.UCase(RuntimePlatform))
             {
                 case "UNIX":
-                    sCmd = "rm " + RemoteMainFolderdDir + "/FILPLAT/_*.*";
+                    sCmd = "rm " + RemoteMainFolderDir + "/FILPLAT/_*.*";
                     break;
                 case "WIN32":
                 case "WIN64":
-                    sCmd = "del \"" + RemoteMainFolderdDir + "\\FILPLAT\\_*.*\"";
+                    sCmd = "del \"" + RemoteMainFolderDir + "\\FILPLAT\\_*.*\"";
                     break;
             }
             
@@ -61,11 +61,11 @@ namespace BeldeLix.Console.Solution.Configurators
             switch (RuntimePlatform?.ToUpper())
             {
                 case "UNIX":
-                    sCmd = "rm " + RemoteMainFolderdDir + "/FILPLATSYS/_*.*";
+                    sCmd = "rm " + RemoteMainFolderDir + "/FILPLATSYS/_*.*";
                     break;
                 case "WIN32":
                 case "WIN64":
-                    sCmd = "del \"" + RemoteMainFolderdDir + "\\FILPLATSYS\\_*.*\"";
+                    sCmd = "del \"" + RemoteMainFolderDir + "\\FILPLATSYS\\_*.*\"";
                     break;
             }
             
@@ -89,7 +89,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 }
             }
 
-            sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(RemoteMainFolderdDir
+            sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(RemoteMainFolderDir
                 + AdxAdmSolution.AdxSadfsqCli.PfSeparator
                 + ".users");
             // A DelFile status alone decides the retry. If the status stays non-OK without a
@@ -99,7 +99,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (AdxAdmSolution.AdxSadfsqCli.Platform == "UNIX" && !AdxAdmSolution.AdxSadfsqCli.GetExecutionUser().Equals("root"))
                 {
                     TraceHelper.Warning("Retrying as sudoer (" + AdxAdmSolution.AdxSadfsqCli.GetExecutionUser() + ") ...");
-                    sRet = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("rm -f " + RemoteMainFolderdDir
+                    sRet = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("rm -f " + RemoteMainFolderDir
                                                                   + AdxAdmSolution.AdxSadfsqCli.PfSeparator
                                                                   + ".users"
                                                                   ,true, out sOutputString, out sErrorString); // we want to see stderr file content
@@ -115,7 +115,7 @@ namespace BeldeLix.Console.Solution.Configurators
             }
             sErrorString = string.Empty;
             sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(
-                RemoteMainFolderdDir+ AdxAdmSolution.AdxSadfsqCli.PfSeparator + ".passwd");
+                RemoteMainFolderDir+ AdxAdmSolution.AdxSadfsqCli.PfSeparator + ".passwd");
             if (sRet != AdxServer.CST_RESPONSE_OK || !string.IsNullOrEmpty(sErrorString))
             {
                 TraceHelper.Warning("Could not delete file .passwd : " + sRet
@@ -128,7 +128,7 @@ namespace BeldeLix.Console.Solution.Configurators
             //**************************************************************
             //* Check whether X3APPLI.ini file exists
             //* *************************************************************
-            sCmd = RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3APPLI.ini";
+            sCmd = RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3APPLI.ini";
             sRet = AdxAdmSolution.AdxSadfsqCli.IsFileExist(sCmd);
             // X3APPLI.ini is deleted only if it exists, so a missing file does not raise a
             // warning.
@@ -138,7 +138,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 //* Delete X3APPLI.ini file
                 //**************************************************************
                 sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(
-                    RemoteMainFolderdDir 
+                    RemoteMainFolderDir 
                     + AdxAdmSolution.AdxSadfsqCli.PfSeparator 
                     + "X3APPLI.ini");
                 if (sRet != AdxServer.CST_RESPONSE_OK || !string.IsNullOrEmpty(sErrorString))
@@ -181,7 +181,7 @@ namespace BeldeLix.Console.Solution.Configurators
             //* Check whether X3.new file exists
             //**************************************************************
 
-            sCmd = RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3.new";
+            sCmd = RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3.new";
             // X3.new is handled like X3APPLI.ini: it is deleted only when present.
             sRet = AdxAdmSolution.AdxSadfsqCli.IsFileExist(sCmd);
 
@@ -193,7 +193,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 //***************************************************************************
                 sErrorString = string.Empty;
                 sRet = AdxAdmSolution.AdxSadfsqCli.DelFile(
-                    RemoteMainFolderdDir 
+                    RemoteMainFolderDir 
                     + AdxAdmSolution.AdxSadfsqCli.PfSeparator 
                     + "X3.new");
                 if (sRet != AdxServer.CST_RESPONSE_OK || sErrorString != string.Empty)

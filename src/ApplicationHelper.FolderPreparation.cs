@@ -110,31 +110,31 @@ namespace BeldeLix.Console.Solution.Configurators
             if (DbType?.ToUpper() == "AURORAPGSQL")
             {
 
-                string filPlatPostreSQLFileName = "_lstfilplat.pgs.txt";
-                string bdFilPlatPostreSQLFileName = wRepFilplat + pfSep + filPlatPostreSQLFileName;
+                string filPlatPostgreSQLFileName = "_lstfilplat.pgs.txt";
+                string bdFilPlatPostgreSQLFileName = wRepFilplat + pfSep + filPlatPostgreSQLFileName;
 
                 if (RuntimePlatform?.ToUpper() == "UNIX")
                 {
                     // The redirect target is an absolute path, so the "cd" only scopes the ls
                     // pattern.
                     strSend = "cd " + wRepFilplat + "\n"
-                            + " ls *.pgs > " + bdFilPlatPostreSQLFileName;
+                            + " ls *.pgs > " + bdFilPlatPostgreSQLFileName;
                 }
                 else
                 {
-                    strSend = "dir " + wRepFilplat + pfSep + "*.pgs /b > " + bdFilPlatPostreSQLFileName;
+                    strSend = "dir " + wRepFilplat + pfSep + "*.pgs /b > " + bdFilPlatPostgreSQLFileName;
                 }
 
                 response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out stdOutput, out errorText);
                 if (response == AdxServer.CST_RESPONSE_OK
                     && string.IsNullOrEmpty(errorText))
                 {
-                    TraceHelper.Info(".pgs tables list generated: " + bdFilPlatPostreSQLFileName);
-                    response = AdxAdmSolution.AdxSadfsqCli.GetFile(bdFilPlatPostreSQLFileName, scriptsPath + Config.LocalPlatformSep + filPlatPostreSQLFileName);
+                    TraceHelper.Info(".pgs tables list generated: " + bdFilPlatPostgreSQLFileName);
+                    response = AdxAdmSolution.AdxSadfsqCli.GetFile(bdFilPlatPostgreSQLFileName, scriptsPath + Config.LocalPlatformSep + filPlatPostgreSQLFileName);
                 }
                 else
                 {
-                    TraceHelper.Debug("Error while creating .pgs list from " + bdFilPlatPostreSQLFileName + ": " + response + ". (LibAdm.GenerationScriptsApplilstFilPlatCommon)" + Config.LocalPlatformBr + errorText);
+                    TraceHelper.Debug("Error while creating .pgs list from " + bdFilPlatPostgreSQLFileName + ": " + response + ". (LibAdm.GenerationScriptsApplilstFilPlatCommon)" + Config.LocalPlatformBr + errorText);
                 }
             }
             return AdxServer.CST_RESPONSE_OK;
@@ -431,7 +431,7 @@ namespace BeldeLix.Console.Solution.Configurators
             // directory and ODBC files. The FIL reset must succeed before the ODBC cleanup runs.
             if (createUserAdx)
             {
-                string cleanUpFileResponse = CleanUpFILDirectoryCommon(pfSep, RemoteMainFolderdDir);
+                string cleanUpFileResponse = CleanUpFILDirectoryCommon(pfSep, RemoteMainFolderDir);
                 if (cleanUpFileResponse != AdxServer.CST_RESPONSE_OK)
                 {
                     return cleanUpFileResponse;
@@ -519,7 +519,7 @@ namespace BeldeLix.Console.Solution.Configurators
         {
             string scriptsPath = GetLocalTempScriptPath(false);
 
-            string strApplicationIni = RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3APPLI.ini";
+            string strApplicationIni = RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3APPLI.ini";
             string response = AdxAdmSolution.AdxSadfsqCli.CopyFile(scriptsPath + Config.LocalPlatformSep + "X3APPLI.ini", strApplicationIni);
             if (response == AdxServer.CST_RESPONSE_OK)
             {
@@ -542,7 +542,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 {
                     // The local file is "x3.new" but it is stored on the server as "X3.new", a
                     // distinction that matters on case-sensitive Unix file systems.
-                    response = AdxAdmSolution.AdxSadfsqCli.CopyFile(scriptsPath + Config.LocalPlatformSep + "x3.new", RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3.new");
+                    response = AdxAdmSolution.AdxSadfsqCli.CopyFile(scriptsPath + Config.LocalPlatformSep + "x3.new", RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3.new");
                     if (response == AdxServer.CST_RESPONSE_OK)
                     {
                         TraceHelper.Info("File 'X3.new' sent on application server '" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + "'.");
@@ -561,7 +561,7 @@ namespace BeldeLix.Console.Solution.Configurators
         {
             // The script goes into FILPLAT under the main folder, as .sh on Unix and .bat
             // elsewhere. The local source must carry the same extension.
-            string adxCreateX3Path = RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "FILPLAT" + AdxAdmSolution.AdxSadfsqCli.PfSeparator + adxCreateX3 + (RuntimePlatform?.ToUpper() == "UNIX" ? ".sh" : ".bat");
+            string adxCreateX3Path = RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "FILPLAT" + AdxAdmSolution.AdxSadfsqCli.PfSeparator + adxCreateX3 + (RuntimePlatform?.ToUpper() == "UNIX" ? ".sh" : ".bat");
             string response = AdxAdmSolution.AdxSadfsqCli.CopyFile(scriptsPath + Config.LocalPlatformSep + adxCreateX3 + (RuntimePlatform?.ToUpper() == "UNIX" ? ".sh" : ".bat"), adxCreateX3Path);
             if (response == AdxServer.CST_RESPONSE_OK)
             {

@@ -242,13 +242,13 @@ namespace BeldeLix.Console.Solution.Configurators
     /// </summary>
     private bool RestartApache(string wServiceName)
     {
-      // Despite its name, true means success. Each failed step sets it to false. Platforms other
-      // than WIN32, WIN64 and UNIX return true without restarting anything.
-      bool wError = true;
+      // Each failed step sets wSuccess to false. Platforms other than WIN32, WIN64 and UNIX
+      // return true without restarting anything.
+      bool wSuccess = true;
 	    string wParams;
 	    string wResult;
 	    string wReturn;
-	    string wError2;
+	    string wError;
 
       switch (RuntimePlatform?.ToUpper())
       {
@@ -257,13 +257,13 @@ namespace BeldeLix.Console.Solution.Configurators
           // Restart service
           // ----> Stop Apache and change the configuration
           wParams = "net stop" + " " + wServiceName;
-          wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd(wParams, out wResult, out wError2);
+          wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd(wParams, out wResult, out wError);
           // Any stderr output counts as failure even when the command returns OK. A failed stop
           // does not skip the start.
-          if (wReturn != AdxServer.CST_RESPONSE_OK || wError2 != string.Empty)
+          if (wReturn != AdxServer.CST_RESPONSE_OK || wError != string.Empty)
           {
-            TraceHelper.Warning("Error while stopping MS Windows service '" + wServiceName + "' on  " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError2);
-            wError = false;
+            TraceHelper.Warning("Error while stopping MS Windows service '" + wServiceName + "' on  " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError);
+            wSuccess = false;
           }
           else
           {
@@ -272,11 +272,11 @@ namespace BeldeLix.Console.Solution.Configurators
 
           // ----> Start
           wParams = "net start" + " " + wServiceName;
-          wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd(wParams, out wResult, out wError2);
-          if (wReturn != AdxServer.CST_RESPONSE_OK || wError2 != string.Empty)
+          wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd(wParams, out wResult, out wError);
+          if (wReturn != AdxServer.CST_RESPONSE_OK || wError != string.Empty)
           {
-            TraceHelper.Warning("Error while starting MS Windows service '" + wServiceName + "' on  " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError2);
-            wError = false;
+            TraceHelper.Warning("Error while starting MS Windows service '" + wServiceName + "' on  " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError);
+            wSuccess = false;
           }
           else
           {
@@ -286,29 +286,29 @@ namespace BeldeLix.Console.Solution.Configurators
         case "UNIX":
 	        // Try as sudoer
             string wParamsUnixCmd = "systemctl restart httpd";
-            wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(wParamsUnixCmd, false, out wResult, out wError2);
-            if (!wReturn.Equals(AdxServer.CST_RESPONSE_OK) || !string.IsNullOrEmpty(wError2))
+            wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(wParamsUnixCmd, false, out wResult, out wError);
+            if (!wReturn.Equals(AdxServer.CST_RESPONSE_OK) || !string.IsNullOrEmpty(wError))
             {
-                TraceHelper.Warning(wError2);
+                TraceHelper.Warning(wError);
                 TraceHelper.Warning("Retrying as sudoer (" + AdxAdmSolution.AdxSadfsqCli.GetExecutionUser() + ") ...");
-                wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(wParamsUnixCmd, true, out wResult, out wError2);
-                if (!wReturn.Equals(AdxServer.CST_RESPONSE_OK) || !string.IsNullOrEmpty(wError2))
+                wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(wParamsUnixCmd, true, out wResult, out wError);
+                if (!wReturn.Equals(AdxServer.CST_RESPONSE_OK) || !string.IsNullOrEmpty(wError))
                 {
-                    TraceHelper.Debug("Command failed: " + wParamsUnixCmd + "  Error: " + wError2);
-                    TraceHelper.Warning("Error while restart service " + wServiceName + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError2);
+                    TraceHelper.Debug("Command failed: " + wParamsUnixCmd + "  Error: " + wError);
+                    TraceHelper.Warning("Error while restart service " + wServiceName + " : " + wReturn + ". (LibAdm.ConfigureHttpServer)" + Config.LocalPlatformBr + wError);
                     TraceHelper.Warning("Apache server listener should be restarted manually on " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ". " + Config.LocalPlatformBr + "ex: '" + wParamsUnixCmd + "' ");
-                    wError = false;
+                    wSuccess = false;
                 }
             }
 
             // Success is logged only if the last attempt succeeded.
-            if (wReturn.Equals(AdxServer.CST_RESPONSE_OK) && string.IsNullOrEmpty(wError2))
+            if (wReturn.Equals(AdxServer.CST_RESPONSE_OK) && string.IsNullOrEmpty(wError))
             {
                 TraceHelper.Info("Service '" + wServiceName + "' restarted on " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ".");
             }
 	        break;
       }
-      return wError;
+      return wSuccess;
     }
     #endregion
 
@@ -424,13 +424,13 @@ namespace BeldeLix.Console.Solution.Configurators
       // solution S1.
       HttpAlias = "/Lornetro_" + SolutionName;
 
-      StringWriter wStrigWr = new StringWriter();
+      StringWriter wStringWr = new StringWriter();
 
-      wStrigWr.Write(platformBr);
+      wStringWr.Write(platformBr);
       // This text must match exactly what CleanHttpConf searches for, including the trailing " #".
-      wStrigWr.Write("#A_D_O_N_I_X_Solution_Alias_START : " + SolutionName + " #" + platformBr);
-      wStrigWr.Write("#" + platformBr);
-      wStrigWr.Write("Alias \"" + HttpAlias + "\" \"" + this.RemoteFoldersDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3_PUB\"" + platformBr);
+      wStringWr.Write("#A_D_O_N_I_X_Solution_Alias_START : " + SolutionName + " #" + platformBr);
+      wStringWr.Write("#" + platformBr);
+      wStringWr.Write("Alias \"" + HttpAlias + "\" \"" + this.RemoteFoldersDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3_PUB\"" + platformBr);
 
       // Only the first BUSOBJ component is used because of the break below. If there is none,
       // compBusObj is left as passed in.
@@ -441,15 +441,15 @@ namespace BeldeLix.Console.Solution.Configurators
           compBusObj = wAdxCompCurrent;
 
           string newAlias = "/businessobjects/";
-          wStrigWr.Write("#" + platformBr);
+          wStringWr.Write("#" + platformBr);
           // The proxy modules are loaded only when mod_proxy isn't already loaded.
-          wStrigWr.Write("<IfModule !mod_proxy.c>" + platformBr);
-          wStrigWr.Write("    LoadModule proxy_module modules/mod_proxy.so" + platformBr);
-          wStrigWr.Write("    LoadModule proxy_connect_module modules/mod_proxy_connect.so" + platformBr);
-          wStrigWr.Write("    LoadModule proxy_http_module modules/mod_proxy_http.so" + platformBr);
-          wStrigWr.Write("    LoadModule proxy_ftp_module modules/mod_proxy_ftp.so" + platformBr);
-          wStrigWr.Write("</IfModule>" + platformBr);
-          wStrigWr.Write("<IfModule mod_proxy.c>" + platformBr);
+          wStringWr.Write("<IfModule !mod_proxy.c>" + platformBr);
+          wStringWr.Write("    LoadModule proxy_module modules/mod_proxy.so" + platformBr);
+          wStringWr.Write("    LoadModule proxy_connect_module modules/mod_proxy_connect.so" + platformBr);
+          wStringWr.Write("    LoadModule proxy_http_module modules/mod_proxy_http.so" + platformBr);
+          wStringWr.Write("    LoadModule proxy_ftp_module modules/mod_proxy_ftp.so" + platformBr);
+          wStringWr.Write("</IfModule>" + platformBr);
+          wStringWr.Write("<IfModule mod_proxy.c>" + platformBr);
           // A non-blank version other than "R2" proxies under the solution alias to the backend
           // root, for example /Lornetro_S1/businessobjects/. Otherwise /businessobjects/ maps
           // straight through. The R2 comparison is not trimmed, so " R2" takes this branch.
@@ -459,60 +459,60 @@ namespace BeldeLix.Console.Solution.Configurators
           {
             newAlias = HttpAlias + newAlias;
 
-            wStrigWr.Write("    <Location " + newAlias + ">" + platformBr);
-            wStrigWr.Write("        AddDefaultCharset Off" + platformBr);
-            wStrigWr.Write("        ProxyPass http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/" + platformBr);
-            wStrigWr.Write("        ProxyPassReverse http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/" + platformBr);
+            wStringWr.Write("    <Location " + newAlias + ">" + platformBr);
+            wStringWr.Write("        AddDefaultCharset Off" + platformBr);
+            wStringWr.Write("        ProxyPass http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/" + platformBr);
+            wStringWr.Write("        ProxyPassReverse http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/" + platformBr);
             // Cookies set for the backend host:port are rewritten to this host and HttpPort, so
             // the browser sends them back through the proxy.
-            wStrigWr.Write("        ProxyPassReverseCookieDomain \"" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "\" \"" + AdxAdmSolution.GetHostName() + ":" + this.HttpPort + "\"" + platformBr);
-            wStrigWr.Write("        ProxyPassReverseCookiePath \"/\" \"" + newAlias + "\"" + platformBr);
+            wStringWr.Write("        ProxyPassReverseCookieDomain \"" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "\" \"" + AdxAdmSolution.GetHostName() + ":" + this.HttpPort + "\"" + platformBr);
+            wStringWr.Write("        ProxyPassReverseCookiePath \"/\" \"" + newAlias + "\"" + platformBr);
           }
           else
           {
-            wStrigWr.Write("    <Location " + newAlias + ">" + platformBr);
-            wStrigWr.Write("        AddDefaultCharset Off" + platformBr);
-            wStrigWr.Write("        ProxyPass http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/businessobjects/" + platformBr);
+            wStringWr.Write("    <Location " + newAlias + ">" + platformBr);
+            wStringWr.Write("        AddDefaultCharset Off" + platformBr);
+            wStringWr.Write("        ProxyPass http://" + wAdxCompCurrent.ServerName + ":" + wAdxCompCurrent.GetStringValue("busobj.tomcat.port") + "/businessobjects/" + platformBr);
           }
-          wStrigWr.Write("    </Location>" + platformBr);
-          wStrigWr.Write("</IfModule>" + platformBr);
-          wStrigWr.Write("#" + platformBr);
+          wStringWr.Write("    </Location>" + platformBr);
+          wStringWr.Write("</IfModule>" + platformBr);
+          wStringWr.Write("#" + platformBr);
 
           break;
         }
       }
-      wStrigWr.Write("#" + platformBr);
-      wStrigWr.Write("   <Directory \"" + this.RemoteFoldersDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3_PUB\">" + platformBr);
-      wStrigWr.Write("      Options FollowSymlinks MultiViews" + platformBr);
-      wStrigWr.Write("      AllowOverride None" + platformBr);
+      wStringWr.Write("#" + platformBr);
+      wStringWr.Write("   <Directory \"" + this.RemoteFoldersDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "X3_PUB\">" + platformBr);
+      wStringWr.Write("      Options FollowSymlinks MultiViews" + platformBr);
+      wStringWr.Write("      AllowOverride None" + platformBr);
       // Only minor version 2 gets the Order/Allow form. Any other value gets "Require all
       // granted".
       if (apacheMinorVersion == 2)
       {
-        wStrigWr.Write("      Order allow,deny" + platformBr);
-        wStrigWr.Write("      Allow from all" + platformBr);
+        wStringWr.Write("      Order allow,deny" + platformBr);
+        wStringWr.Write("      Allow from all" + platformBr);
       }
       else
       {
-        wStrigWr.Write("      Require all granted" + platformBr);
+        wStringWr.Write("      Require all granted" + platformBr);
       }
-      wStrigWr.Write("      AddType text/x-component .htc" + platformBr);
+      wStringWr.Write("      AddType text/x-component .htc" + platformBr);
       if (RuntimePlatform?.ToUpper() == "UNIX")
       {
-        wStrigWr.Write("      EnableSendfile Off" + platformBr);
+        wStringWr.Write("      EnableSendfile Off" + platformBr);
       }
-      wStrigWr.Write("      AddDefaultCharset Off" + platformBr);
+      wStringWr.Write("      AddDefaultCharset Off" + platformBr);
 
-      wStrigWr.Write("   </Directory>" + platformBr);
-      wStrigWr.Write("#" + platformBr);
+      wStringWr.Write("   </Directory>" + platformBr);
+      wStringWr.Write("#" + platformBr);
       // This must match CleanHttpConf's END search exactly. Otherwise a later unconfigure drops
       // the rest of the file.
-      wStrigWr.Write("#A_D_O_N_I_X_Solution_Alias_END : " + SolutionName + " #" + platformBr);
+      wStringWr.Write("#A_D_O_N_I_X_Solution_Alias_END : " + SolutionName + " #" + platformBr);
 
       // The block is appended, and the same text is returned to the caller.
       using (StreamWriter sw = new StreamWriter(localHttpdConfFile, true, Codage_8859_1))
       {
-        sw.Write(wStrigWr.ToString());
+        sw.Write(wStringWr.ToString());
       }
 
       TraceHelper.Info("Solution alias added to file httpd.conf. (LibAdm.ConfigureHttpServer)");
@@ -520,7 +520,7 @@ namespace BeldeLix.Console.Solution.Configurators
       {
         TraceHelper.Debug("Temporary file httpd.conf written: " + localHttpdConfFile);
       }
-      return wStrigWr.ToString();
+      return wStringWr.ToString();
     }
     #endregion
   }

@@ -252,13 +252,13 @@ namespace BeldeLix.Console.Solution.Configurators
 			wReturn = RunVerifSchemaBase(FoldernameToImport);
 			if (wReturn?.ToUpper() != AdxServer.CST_RESPONSE_OK)
 			{
-				string tmpFileFiPath = wRepFilplat + sep + tmpFile;
+				string tmpFileFullPath = wRepFilplat + sep + tmpFile;
 				string dbLog = GetX3RuntimeTmpDir(sep)
 							+ sep + dbNameEscaped + "_" + FoldernameToImport + ".log";
-				TraceHelper.Error("Error while creating database schema for '" + FoldernameToImport + "' folder. Please check files " + tmpFileFiPath + " and " + dbLog + " on server. (LibAdm.RunBaseImportFolderCommon)");
+				TraceHelper.Error("Error while creating database schema for '" + FoldernameToImport + "' folder. Please check files " + tmpFileFullPath + " and " + dbLog + " on server. (LibAdm.RunBaseImportFolderCommon)");
 				var fileHelper = new AdxAdmFileHelper(this.AdxAdmAdxInstall, this.TraceHelper);
-				TraceHelper.Info("Read " + tmpFileFiPath);
-				fileHelper.ShowFileContains(tmpFileFiPath);
+				TraceHelper.Info("Read " + tmpFileFullPath);
+				fileHelper.ShowFileContains(tmpFileFullPath);
 				TraceHelper.Info("Read " + dbLog);
 				fileHelper.ShowFileContains(dbLog);
 				return wReturn;
@@ -354,7 +354,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		/// A null or empty source folder means the SVG folder. The error file is passed by name
 		/// only and looked up in that same folder afterwards.
 		/// </summary>
-		private string CreateSrfFilesPowerShell(string overideSourceFolder,
+		private string CreateSrfFilesPowerShell(string overrideSourceFolder,
 												string overrideDestinationExt,
 												string otherOptions = null)
 		{
@@ -366,9 +366,9 @@ namespace BeldeLix.Console.Solution.Configurators
 				var baseFileName = "_adxcreatesrf";
 				var wRepFilplat = GetSVGFolderPath(sep);
 
-				if (!String.IsNullOrEmpty(overideSourceFolder))
+				if (!String.IsNullOrEmpty(overrideSourceFolder))
 				{
-					wRepFilplat = overideSourceFolder;
+					wRepFilplat = overrideSourceFolder;
 				}
 
 				var errorsFullpath = wRepFilplat + sep + baseFileName + "-errors.tra"; ;

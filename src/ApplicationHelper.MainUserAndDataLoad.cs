@@ -108,7 +108,7 @@ namespace BeldeLix.Console.Solution.Configurators
             string cmdBuild;
             string pfSep = AdxAdmSolution.AdxSadfsqCli.PfSeparator;
 
-            TraceHelper.Info("Launching '" + RemoteMainFolderdDir + pfSep + "FILPLAT" + pfSep + adxCreateX3 + ".sh' ... (LibAdm.RunCreateUserMainUnix)");
+            TraceHelper.Info("Launching '" + RemoteMainFolderDir + pfSep + "FILPLAT" + pfSep + adxCreateX3 + ".sh' ... (LibAdm.RunCreateUserMainUnix)");
             switch (DbType?.ToUpper())
             {
                 case "AZUREPOOL":
@@ -116,23 +116,23 @@ namespace BeldeLix.Console.Solution.Configurators
                     // The passwords go through QuoteShellArgument so that spaces, $ or quotes in
                     // them cannot split or expand the shell command line. Standard output is
                     // redirected to the .tra file that is analysed and shown further down.
-                    cmdBuild = RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
+                    cmdBuild = RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
                                QuoteShellArgument(SqlInternalPwd) + " " + QuoteShellArgument(solutionHelper.GetSqlServerDbFolderPwd()) +
-                               " > " + RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".tra";
+                               " > " + RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".tra";
                     break;
                 case "ORACLE":
                     // Oracle takes three positional arguments (system password, internal password,
                     // folder password). This matches the manual command printed in
                     // CreateUserMainUnixAnalyzeErrors.
-                    cmdBuild = RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
+                    cmdBuild = RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
                                 QuoteShellArgument(solutionHelper.GetOracleSystemPwd()) + " " + QuoteShellArgument(solutionHelper.GetOracleInternalPwd()) + " " +
                                QuoteShellArgument(solutionHelper.GetSqlServerDbFolderPwd()) +
-                               " > " + RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".tra";
+                               " > " + RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".tra";
                     break;
                 case "AURORAPGSQL":
-                    cmdBuild = RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
+                    cmdBuild = RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".sh " +
                                QuoteShellArgument(SqlInternalPwd) + " " + QuoteShellArgument(solutionHelper.GetAuroraDbFolderPwd()) +
-                               " > " + RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".tra";
+                               " > " + RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".tra";
                     break;
                 default:
                     TraceHelper.Error("Unknown database type : " + DbType + "  (LibAdm.RunCreateUserMainUnix)");
@@ -151,7 +151,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 remoteCmdSubstituteTempPath = XmlComposantRuntime.SelectSingleNode("module/runtime.adxd.tmpdir")?.InnerText?.Trim();
             }
 
-            string traceFileToAnalyze = RemoteMainFolderdDir + pfSep + "FILPLAT" + pfSep + adxCreateX3 + ".tra";
+            string traceFileToAnalyze = RemoteMainFolderDir + pfSep + "FILPLAT" + pfSep + adxCreateX3 + ".tra";
 
             string retCmdBuild = AdxAdmSolution.AdxSadfsqCli.RunCmd(cmdBuild, out _, out var msgError);
             var helper = new AdxAdmFileHelper(AdxAdmAdxInstall, TraceHelper);
@@ -226,7 +226,7 @@ namespace BeldeLix.Console.Solution.Configurators
             if (File.Exists(filplatDataFilePath))
                 tableList = GetTableList(filplatDataFilePath, ".pgs");
 
-            var filplatDirPath = RemoteMainFolderdDir + pfSep + "FILPLAT";
+            var filplatDirPath = RemoteMainFolderDir + pfSep + "FILPLAT";
             // The .pgs files are generated only when the local list has no .pgs entries.
             // FILPLATSYS is generated with -DontCheckData 1.
             if (tableList.Count == 0)
@@ -235,7 +235,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 var pOutput = CreateSrfFilesPowerShell(filplatDirPath, ".pgs");
                 TraceHelper.Info(pOutput);
 
-                var filplatSysFolderPath = RemoteMainFolderdDir + pfSep + "FILPLATSYS";
+                var filplatSysFolderPath = RemoteMainFolderDir + pfSep + "FILPLATSYS";
                 TraceHelper.Info("Generate .pgs files in folder " + filplatSysFolderPath);
                 var pOutput2 = CreateSrfFilesPowerShell(filplatSysFolderPath, ".pgs", "-DontCheckData 1");
                 TraceHelper.Info(pOutput2);
@@ -284,7 +284,7 @@ namespace BeldeLix.Console.Solution.Configurators
                     {
                         string adcrapora = tmpDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "adcrapora_" + ParentFldNameMain + ".log";
                         TraceHelper.Warning("Please check the above error(s), file '" + traceFileToAnalyze + "' and '" + adcrapora + "',  or launch manually this script to create X3 user: " +
-                                            RemoteMainFolderdDir + "/FILPLAT/" + adxCreateX3 + ".sh [OracleSystemPwd] [OracleInternalPwd] [DbFolderPwd] ");
+                                            RemoteMainFolderDir + "/FILPLAT/" + adxCreateX3 + ".sh [OracleSystemPwd] [OracleInternalPwd] [DbFolderPwd] ");
                     }
 
                     break;
@@ -348,11 +348,11 @@ namespace BeldeLix.Console.Solution.Configurators
             StringWriter strw = new StringWriter(cmdBuild);
 
             strw.WriteLine("REM Set base paths");
-            strw.WriteLine("set BASE=" + RemoteMainFolderdDir);
+            strw.WriteLine("set BASE=" + RemoteMainFolderDir);
             strw.WriteLine("set FOLDER=%BASE%\\FIL");
             strw.WriteLine("set PLAT=%BASE%\\FILPLAT");
             strw.WriteLine("Call \"" + X3RuntimeDir + "\\bin\\env.bat\"");
-            strw.WriteLine("Cd \"" + RemoteMainFolderdDir + "\\FIL\"");
+            strw.WriteLine("Cd \"" + RemoteMainFolderDir + "\\FIL\"");
 
             bool verbose = SolutionHelper.ValfilVerbose();
 
@@ -360,47 +360,47 @@ namespace BeldeLix.Console.Solution.Configurators
             foreach (string tableName in tableList)
             {
                 strw.WriteLine("Echo " + ParentFldNameMain + "@" + tableName);
-                strw.WriteLine("del /F /Q " + RemoteMainFolderdDir + "\\FIL\\" + tableName + ".tra > NUL 2>&1");
+                strw.WriteLine("del /F /Q " + RemoteMainFolderDir + "\\FIL\\" + tableName + ".tra > NUL 2>&1");
 
                 if (importData)
                 {
                     // When the .fde already exists in FIL, the old definitions are dropped first
                     // with VALFIL -n and -d. After that the .dat and .fde files are copied in
                     // fresh from the source folder.
-                    strw.WriteLine("If Exist \"{0}\\FIL\\{1}.fde\" (", RemoteMainFolderdDir, tableName);
-                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderdDir, tableName));
+                    strw.WriteLine("If Exist \"{0}\\FIL\\{1}.fde\" (", RemoteMainFolderDir, tableName);
+                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderDir, tableName));
 
-                    strw.WriteLine(" VALFIL -n " + ParentFldNameMain + " {1}", RemoteMainFolderdDir, tableName);
-                    strw.WriteLine(" VALFIL -d " + ParentFldNameMain + " {1}", RemoteMainFolderdDir, tableName);
+                    strw.WriteLine(" VALFIL -n " + ParentFldNameMain + " {1}", RemoteMainFolderDir, tableName);
+                    strw.WriteLine(" VALFIL -d " + ParentFldNameMain + " {1}", RemoteMainFolderDir, tableName);
                     strw.WriteLine(")");
 
                     strw.WriteLine("");
-                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderdDir, tableName));
-                    strw.WriteLine("Copy \"{0}\\{1}.dat\" \"{2}\\FIL\\{1}.dat\"", filplatDirectory, tableName, RemoteMainFolderdDir);
-                    strw.WriteLine("Copy \"{0}\\{1}.fde\" \"{2}\\FIL\\{1}.fde\"", filplatDirectory, tableName, RemoteMainFolderdDir);
+                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderDir, tableName));
+                    strw.WriteLine("Copy \"{0}\\{1}.dat\" \"{2}\\FIL\\{1}.dat\"", filplatDirectory, tableName, RemoteMainFolderDir);
+                    strw.WriteLine("Copy \"{0}\\{1}.fde\" \"{2}\\FIL\\{1}.fde\"", filplatDirectory, tableName, RemoteMainFolderDir);
                 }
                 else
                 {
-                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderdDir, tableName));
+                    strw.WriteLine(CopySrfFilesToFilDirCommon(filplatDirectory, RemoteMainFolderDir, tableName));
                 }
 
 
-                strw.WriteLine("If Exist \"{0}\\{1}.cfg\" Copy \"{0}\\{1}.cfg\" \"{2}\\FIL\\{1}.cfg\"", filplatDirectory, tableName, RemoteMainFolderdDir);
+                strw.WriteLine("If Exist \"{0}\\{1}.cfg\" Copy \"{0}\\{1}.cfg\" \"{2}\\FIL\\{1}.cfg\"", filplatDirectory, tableName, RemoteMainFolderDir);
                 // -h is used when ValfilVerbose is set and -s otherwise. Each table writes its own
                 // .tra file.
-                strw.WriteLine("VALFIL " + (verbose ? "-h" : "-s") + " " + ParentFldNameMain + " " + tableName + " > " + RemoteMainFolderdDir + "\\FIL\\" + tableName + ".tra");
+                strw.WriteLine("VALFIL " + (verbose ? "-h" : "-s") + " " + ParentFldNameMain + " " + tableName + " > " + RemoteMainFolderDir + "\\FIL\\" + tableName + ".tra");
 
                 if (tableList.Count > 1)
                 {
                     // For groups, the first table overwrites (>) the group .tra and the following
                     // ones append (>>), so a rerun starts from a fresh group trace. The per-table
                     // .tra is then deleted.
-                    strw.WriteLine("type " + RemoteMainFolderdDir + "\\FIL\\" + tableName + ".tra  " + (i == 0 ? ">" : ">>") + "  " + RemoteMainFolderdDir + "\\FIL\\" + groupName + ".tra  2> nul");
-                    strw.WriteLine("Del /F /Q " + RemoteMainFolderdDir + "\\FIL\\" + tableName + ".tra > NUL 2>&1");
+                    strw.WriteLine("type " + RemoteMainFolderDir + "\\FIL\\" + tableName + ".tra  " + (i == 0 ? ">" : ">>") + "  " + RemoteMainFolderDir + "\\FIL\\" + groupName + ".tra  2> nul");
+                    strw.WriteLine("Del /F /Q " + RemoteMainFolderDir + "\\FIL\\" + tableName + ".tra > NUL 2>&1");
                 }
                 else
                 {
-                    strw.WriteLine("type " + RemoteMainFolderdDir + "\\FIL\\" + tableName + ".tra");
+                    strw.WriteLine("type " + RemoteMainFolderDir + "\\FIL\\" + tableName + ".tra");
                 }
 
                 i++;
@@ -410,7 +410,7 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // The combined group trace is printed once at the end so the caller can read all
                 // VALFIL output from stdout.
-                strw.WriteLine("TYPE " + RemoteMainFolderdDir + "\\FIL\\" + groupName + ".tra 2>&1");
+                strw.WriteLine("TYPE " + RemoteMainFolderDir + "\\FIL\\" + groupName + ".tra 2>&1");
             }
 
             return cmdBuild.ToString();
@@ -555,10 +555,10 @@ namespace BeldeLix.Console.Solution.Configurators
 
             // A trial VALFIL runs before any real load. A failure stops the whole load and shows
             // _valfiltest.tra.
-            wResult = CheckValfilCommon(ParentFldNameMain, RemoteMainFolderdDir, "FILPLAT", RemoteMainFolderdDir + pfSep + "FILPLAT");
+            wResult = CheckValfilCommon(ParentFldNameMain, RemoteMainFolderDir, "FILPLAT", RemoteMainFolderDir + pfSep + "FILPLAT");
             if (wResult != "OK")
             {
-                string logFilePath = RemoteMainFolderdDir + pfSep + "FILPLAT" + pfSep + "_valfiltest.tra";
+                string logFilePath = RemoteMainFolderDir + pfSep + "FILPLAT" + pfSep + "_valfiltest.tra";
                 TraceHelper.Error("Error while performing valfil test : " + wResult + ".");
                 TraceHelper.Error("Please check file on server : " + logFilePath);
 
@@ -572,8 +572,8 @@ namespace BeldeLix.Console.Solution.Configurators
             TraceHelper.Info("Database '" + SqlBase + "' loading... ");
 
             // 1. Import "filplat.xxx"
-            string rPathFilplatDirectory = RemoteMainFolderdDir + pfSep + "FILPLAT";
-            string rPathFilplatSysDirectory = RemoteMainFolderdDir + pfSep + "FILPLATSYS";
+            string rPathFilplatDirectory = RemoteMainFolderDir + pfSep + "FILPLAT";
+            string rPathFilplatSysDirectory = RemoteMainFolderDir + pfSep + "FILPLATSYS";
 
             var filDataFileName = GetFilPlatFileName(_MainFldName);
 
@@ -644,7 +644,7 @@ namespace BeldeLix.Console.Solution.Configurators
                         wGroupTab = GetGroupName(tableList1, tableListGroupCount);
 
                         if (RuntimePlatform?.ToUpper() == "UNIX")
-                            wResult = GetValFilMainCommandsUnix(ParentFldNameMain, rPathFilplatDirectory, RemoteMainFolderdDir, tableList1, wGroupTab);
+                            wResult = GetValFilMainCommandsUnix(ParentFldNameMain, rPathFilplatDirectory, RemoteMainFolderDir, tableList1, wGroupTab);
                         else
                             wResult = GetValFilMainCommandDataNT(rPathFilplatDirectory, tableList1, wGroupTab);
 
@@ -716,7 +716,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 var wGroupTabSys = GetGroupName(tableList2, tableListGroupCount);
 
                 if (RuntimePlatform?.ToUpper() == "UNIX")
-                    wResult = GetValFilMainCommandsUnix(ParentFldNameMain, rPathFilplatSysDirectory, RemoteMainFolderdDir, tableList2, wGroupTabSys, false);
+                    wResult = GetValFilMainCommandsUnix(ParentFldNameMain, rPathFilplatSysDirectory, RemoteMainFolderDir, tableList2, wGroupTabSys, false);
                 else
                     wResult = GetValFilMainCommandDataNT(rPathFilplatSysDirectory, tableList2, wGroupTabSys, false);
 

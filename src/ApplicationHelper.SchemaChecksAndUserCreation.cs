@@ -528,11 +528,11 @@ ORDER BY
 
             // The batch output is redirected to this log, which is then scanned for "Error" and
             // "ORA-1017:".
-            string logFile = RemoteMainFolderdDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "FILPLAT" + AdxAdmSolution.AdxSadfsqCli.PfSeparator + adxCreateX3 + ".tra";
+            string logFile = RemoteMainFolderDir + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "FILPLAT" + AdxAdmSolution.AdxSadfsqCli.PfSeparator + adxCreateX3 + ".tra";
             string tlFile = XmlComposantRuntime.SelectSingleNode("/module/component.runtime.path").InnerText + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "tmp" + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "adcrapora_X3.log";
 
             // Datafile path passed to creation agruments
-            string adxRunCmd = RemoteMainFolderdDir + "\\FILPLAT\\" + adxCreateX3 + ".bat " + solutionHelper.GetOracleSystemPwd() + " " +
+            string adxRunCmd = RemoteMainFolderDir + "\\FILPLAT\\" + adxCreateX3 + ".bat " + solutionHelper.GetOracleSystemPwd() + " " +
                                solutionHelper.GetOracleInternalPwd() + " " + solutionHelper.GetSqlServerDbFolderPwd() + " > " + logFile;
 
             string execRetVal, strOut, strErr;
@@ -550,7 +550,7 @@ ORDER BY
 
             {
                 TraceHelper.Warning("Please check the above error(s), file " + logFile + ", or launch manually this script: "
-                    + RemoteMainFolderdDir + "\\FILPLAT\\" + adxCreateX3 + ".bat " + "[system password] [SYS SYSDBA password] [Db Folder password]");
+                    + RemoteMainFolderDir + "\\FILPLAT\\" + adxCreateX3 + ".bat " + "[system password] [SYS SYSDBA password] [Db Folder password]");
                 TraceHelper.Warning("Check file '" + tlFile + "' also, if needed.");
 
                 // The remote DBA hints are shown only when BNTiers is set.
@@ -605,8 +605,8 @@ ORDER BY
                     return AdxServer.CST_RESPONSE_NOK;
             }
             // The script's output goes to the .tra file that the error message below points to.
-            retCmdBuffer += RemoteMainFolderdDir + "\\FILPLAT\\" + adxCreateUsr + ".bat " + dbPwd + "  " +
-                                dbFldrPwd + " > " + RemoteMainFolderdDir + "\\FILPLAT\\" + adxCreateUsr + ".tra";
+            retCmdBuffer += RemoteMainFolderDir + "\\FILPLAT\\" + adxCreateUsr + ".bat " + dbPwd + "  " +
+                                dbFldrPwd + " > " + RemoteMainFolderDir + "\\FILPLAT\\" + adxCreateUsr + ".tra";
 
             string execRetVal, strOut, strErr;
             execRetVal = AdxAdmSolution.AdxSadfsqCli.RunCmd(retCmdBuffer, out strOut, out strErr);
@@ -624,7 +624,7 @@ ORDER BY
             execRetVal = RunVerifSchemaBase(ParentFldNameMain);
             if (execRetVal?.ToUpper() != "OK")
             {
-                TraceHelper.Error("Error while creating user. Please check file " + RemoteMainFolderdDir + "\\FILPLAT\\" + adxCreateUsr + ".tra on server. (LibAdm.RunCreateUserPGAndSQLNT)");
+                TraceHelper.Error("Error while creating user. Please check file " + RemoteMainFolderDir + "\\FILPLAT\\" + adxCreateUsr + ".tra on server. (LibAdm.RunCreateUserPGAndSQLNT)");
                 return execRetVal;
             }
 

@@ -52,7 +52,7 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // Same FIL/<group>.tra name the generated script merges into, so the two must stay
                 // in step.
-                var traFilepath = RemoteMainFolderdDir + ptSep + "FIL" + ptSep + groupName + ".tra";
+                var traFilepath = RemoteMainFolderDir + ptSep + "FIL" + ptSep + groupName + ".tra";
                 wResu = CheckValFilTrace(traFilepath);
                 if (wResu != AdxServer.CST_RESPONSE_OK)
                 {
@@ -406,7 +406,7 @@ namespace BeldeLix.Console.Solution.Configurators
             var isError = false;
             IAdxComponent componentRef = null;
             string bUseLogFormat = null;
-            // XmlComposantApplication is not the Solution.AdxSolution with a julietFromXml() method up
+            // XmlComposantApplication is not the Solution.AdxSolution with a FromXml() method up
             IAdxComponent appComponent = CAdxComponentFactory.GetAdxComponentFromType("APPLICATION", true, Cfg);
             appComponent.FromXml(XmlComposantApplication);
 

@@ -271,9 +271,9 @@ public partial class ApplicationHelper : ConfiguratorHelper
 
     private string GetLocalTempScriptPath(bool createIfNotExists = false)
     {
-        // For RuntimeServer "SRV1", FolderdName "DEMO" and FldType "X" this gives
+        // For RuntimeServer "SRV1", FolderName "DEMO" and FldType "X" this gives
         // <temp>\Components\SRV1_DEMO_APPLICATION_X\Scripts.
-        string text = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + "Components" + Config.LocalPlatformSep + RuntimeServer + "_" + FolderdName + "_APPLICATION_" + FldType + Config.LocalPlatformSep + "Scripts";
+        string text = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + "Components" + Config.LocalPlatformSep + RuntimeServer + "_" + FolderName + "_APPLICATION_" + FldType + Config.LocalPlatformSep + "Scripts";
         if (createIfNotExists && !Directory.Exists(text))
         {
             Directory.CreateDirectory(text);

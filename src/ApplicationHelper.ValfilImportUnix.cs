@@ -29,7 +29,7 @@ namespace BeldeLix.Console.Solution.Configurators
         /// schema named FoldernameToImport back to logging. The "/" runs the block and "exit" ends
         /// the SQL*Plus session.
         /// </summary>
-        private string RevertTablesToLoginModeOracle()
+        private string RevertTablesToLoggingModeOracle()
         {
             string sqlRevertCmd = "begin\n";
             sqlRevertCmd += "for r in (select index_name from dba_indexes where owner='" + this.FoldernameToImport + "' and index_type<>'LOB') loop\n";

@@ -441,7 +441,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 }
                 else {
                     TraceHelper.Info("Revert tables and indexes to logging mode ...");
-                    string wContent2 = RevertTablesToLoginModeOracle();
+                    string wContent2 = RevertTablesToLoggingModeOracle();
                     wResult = AdxAdmSolution.AdxSadfsqCli.PutFile(wSQLFile, wContent2);
                     if (wResult != AdxServer.CST_RESPONSE_OK) {
                         TraceHelper.Error("Error while sending sql file : " + wResult + ". (LibAdm.SetTableSpaceLogging)");

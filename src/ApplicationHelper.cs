@@ -115,7 +115,7 @@ namespace BeldeLix.Console.Solution.Configurators
 
 
         // informations folder
-        public string RemoteMainFolderdDir { get; set; }
+        public string RemoteMainFolderDir { get; set; }
 
         // informations main runtime
         public bool BAdxMain { get; set; }
@@ -212,7 +212,7 @@ namespace BeldeLix.Console.Solution.Configurators
 
         public string SqlInternalPwd { get; set; }
         public string DatabaseName { get; set; }
-        public string FolderdName { get; set; }
+        public string FolderName { get; set; }
         public string FldType { get; set; }
         public string AdxTargetRuntimeVersion { get; set; }
 
@@ -277,12 +277,12 @@ namespace BeldeLix.Console.Solution.Configurators
                         RuntimeVersion = XmlComposantApplication.SelectSingleNode("/module/component.application.version").InnerText;
                         Product = XmlComposantApplication.DocumentElement.GetAttribute("type");
                         RemoteFoldersDir = XmlComposantApplication.SelectSingleNode("/module/component.application.path").InnerText;
-                        RemoteMainFolderdDir = XmlComposantApplication.SelectSingleNode("/module/application.folders.flddirmain").InnerText;
+                        RemoteMainFolderDir = XmlComposantApplication.SelectSingleNode("/module/application.folders.flddirmain").InnerText;
                         // If the path has no separator, LastIndexOf returns -1 and Substring(0)
                         // keeps the whole string. With "/" as separator, "/data/fld/MAIN" gives
                         // "MAIN".
-                        wIndex = RemoteMainFolderdDir.LastIndexOf(AdxAdmSolution.AdxSadfsqCli.PfSeparator);
-                        ParentFldNameMain = RemoteMainFolderdDir.Substring(wIndex + 1)?.ToUpper();
+                        wIndex = RemoteMainFolderDir.LastIndexOf(AdxAdmSolution.AdxSadfsqCli.PfSeparator);
+                        ParentFldNameMain = RemoteMainFolderDir.Substring(wIndex + 1)?.ToUpper();
                         break;
                     }
 
@@ -419,7 +419,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 X3RuntimeName = XmlComposantRuntime.DocumentElement.GetAttribute("name");
                 // When importing, the folder is the one being imported, not the application
                 // component.
-                FolderdName = BImportFolder ? FoldernameToImport : AdxSolution.ComponentApplication.Name;
+                FolderName = BImportFolder ? FoldernameToImport : AdxSolution.ComponentApplication.Name;
                 if (!DropSolution && BImportFolder)
                 {
                     X3RuntimeHostname = XmlComposantRuntime.SelectSingleNode("/module/component.runtime.servername")?.InnerText;

@@ -235,15 +235,15 @@ namespace BeldeLix.Console.Solution.Configurators
                     }
                 }
             }
-            string loginFaieldExpression = ("Login failed For user ");
+            string loginFailedExpression = "Login failed For user ";
 
             // A database login failure is only logged as a warning here. The check goes on, and
             // later steps fail if valfil could not work.
-            if (wResu?.IndexOf(loginFaieldExpression,
+            if (wResu?.IndexOf(loginFailedExpression,
               System.StringComparison.CurrentCultureIgnoreCase) >= 0)
             {
                 TraceHelper.Warning(
-                  wResu.Substring(wResu.IndexOf(loginFaieldExpression,
+                  wResu.Substring(wResu.IndexOf(loginFailedExpression,
                   System.StringComparison.CurrentCultureIgnoreCase))
                   + ". If user already exists, Please, check the entered password. ");
             }
@@ -520,19 +520,19 @@ namespace BeldeLix.Console.Solution.Configurators
         /// Returns the copy line as script text and runs nothing itself. The source extension
         /// depends on DbType, and the target is always named ".srf" in the FIL directory.
         /// </summary>
-        private string CopySrfFilesToFilDirCommon(string svgOrfilplatDirectory, string remoteMainFolderdDir, string tableName)
+        private string CopySrfFilesToFilDirCommon(string svgOrfilplatDirectory, string remoteMainFolderDir, string tableName)
         {
             string sChaine = string.Empty;
             string sFileExtension = GetSrfExtension();
             if (RuntimePlatform?.ToUpper() == "UNIX")
             {
                 //cp -f Y:/x3/PRODUCTS/X3V12/37_AVAILABLE_DEVELOPPEMENT/REFSVG37AA/LORNETRO37_7/FILPLAT/KINTCLI.ss7 X:/adxruntime/FIL/KINTCLI.srf
-                sChaine = sChaine + "cp  -f  \"" + svgOrfilplatDirectory + "/" + tableName + sFileExtension + "\"  \"" + remoteMainFolderdDir + "/FIL/" + tableName + ".srf\"\n";
+                sChaine = sChaine + "cp  -f  \"" + svgOrfilplatDirectory + "/" + tableName + sFileExtension + "\"  \"" + remoteMainFolderDir + "/FIL/" + tableName + ".srf\"\n";
             }
             else
             {
                 //copy /Y "Y:\x3\PRODUCTS\X3V12\37_AVAILABLE_DEVELOPPEMENT\REFSVG37AA\LORNETRO37_7\FILPLAT\AORDCLI.ss7" "X:\worktt\FIL\AORDCLI.srf"
-                sChaine = sChaine + "Copy \"" + svgOrfilplatDirectory + "\\" + tableName + sFileExtension + "\" \"" + remoteMainFolderdDir + "\\FIL\\" + tableName + ".srf\"\r\n";
+                sChaine = sChaine + "Copy \"" + svgOrfilplatDirectory + "\\" + tableName + sFileExtension + "\" \"" + remoteMainFolderDir + "\\FIL\\" + tableName + ".srf\"\r\n";
             }
             return sChaine;
         }

@@ -61,7 +61,7 @@ namespace BeldeLix.Console
                 helper.ReadSolutionXml();
                 // the component's local work folder, where the scripts are made before they are sent
                 Directory.CreateDirectory(Path.Combine(ResourceHelper.GetTempDirectory(cfg), "Components",
-                    $"{helper.RuntimeServer}_{helper.FolderdName}_APPLICATION_{helper.FldType}", "Scripts"));
+                    $"{helper.RuntimeServer}_{helper.FolderName}_APPLICATION_{helper.FldType}", "Scripts"));
                 if (action == "init")
                     return helper.InitConsole(cfg.GetValue(cfg.GetModuleParameter(ConfigCST.CST_MODULE_RESOURCES_LANG_KEY)) ?? "ENG", null);
                 if (action == "import")
@@ -144,7 +144,7 @@ namespace BeldeLix.Console
                 DatabaseServer = database.ServerName,
                 DatabaseName = database.GetStringValue("database.adonix.sqlbase"),
                 RuntimePlatform = runtime.GetStringValue("component.runtime.platform"),
-                FolderdName = application.Name,
+                FolderName = application.Name,
                 FldType = application.Type,
                 ApacheDir = application.GetStringValue("application.http.apachedir"),
                 BAdxMain = action == "configure" || action == "update",
