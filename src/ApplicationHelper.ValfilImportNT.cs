@@ -27,12 +27,12 @@ public partial class ApplicationHelper : ConfiguratorHelper
         SolutionHelper db = new SolutionHelper(AdxSolution, XmlComposantRuntime, Cfg);
         string localTempPath = GetLocalTempScriptPath(createIfNotExists: false);
         SolutionHelper.ErrorLevel generalError = SolutionHelper.ErrorLevel.OK;
-        string FilPlatFilePath = GetFilPlatFileName(FoldernameToImport);
+        string localFilPlatFilename = GetFilPlatFileName(FoldernameToImport);
         // Local copy of the folder's file list. Its line count is the table total, and its
         // .dat/.dmp entries are the tables to load.
-        string text = Convert.ToString(localTempPath + Config.LocalPlatformSep + FilPlatFilePath);
-        string remoteSVGFolderBetweenQuote = RemoteFoldersDir + seqSeparator + FoldernameToImport;
-        CheckedDataFilesPowershell(remoteSVGFolderBetweenQuote);
+        string tableListLocalPath = localTempPath + Config.LocalPlatformSep + localFilPlatFilename;
+        string curRemoteFolderToImport = RemoteFoldersDir + seqSeparator + FoldernameToImport;
+        CheckedDataFilesPowershell(curRemoteFolderToImport);
         string error = CheckValfilCommon(FoldernameToImport, RemoteFoldersDir + seqSeparator + FoldernameToImport, FolderImportData, GetSVGFolderPath(seqSeparator));
         // Nothing is loaded unless the data folder passes the valfil check. Details are in
         // _valfiltest.tra on the server.
@@ -59,41 +59,41 @@ public partial class ApplicationHelper : ConfiguratorHelper
         // Group loads may run long. The default timeout is restored before the sequence script is
         // sent.
         AdxAdmSolution.AdxSadfsqCli.SetLongTimeout();
-        string msgErr = null;
-        int num = 0;
-        int num2 = CountLines(text, Codage_8859_1);
-        TraceHelper.Info(num2 + " table(s) found");
-        List<string> list2 = new List<string>();
-        int num3 = 0;
-        List<string> tableList = GetTableList(localTempPath + Config.LocalPlatformSep + FilPlatFilePath, new List<string>() { ".dat", ".dmp" });
+        string bcpPath = null;
+        int tableCount = 0;
+        int totalTableCount = CountLines(tableListLocalPath, Codage_8859_1);
+        TraceHelper.Info(totalTableCount + " table(s) found");
+        List<string> groupOfTables = new List<string>();
+        int tableGroupNumber = 0;
+        List<string> tableList = GetTableList(localTempPath + Config.LocalPlatformSep + localFilPlatFilename, new List<string>() { ".dat", ".dmp" });
         string firstTableinGroup = string.Empty;
         // Starts true so the first table opens a group. After that, the return value of
         // ShowPourcentProgression decides whether the next table starts a new group.
-        bool flag = true;
+        bool firstGroup = true;
         foreach (string item in tableList)
         {
-            num++;
-            if (flag)
+            tableCount++;
+            if (firstGroup)
             {
                 firstTableinGroup = item;
             }
-            list2.Add(item);
-            flag = ShowPourcentProgression(item, num2, num, list2.Count, firstTableinGroup);
+            groupOfTables.Add(item);
+            firstGroup = ShowPourcentProgression(item, totalTableCount, tableCount, groupOfTables.Count, firstTableinGroup);
             // When TriggerImportCommand says so, the tables gathered since the last flush are
-            // loaded as one group, numbered by num3 from 0. The list is then replaced so each
-            // table is sent only once.
-            if (TriggerImportCommand(num, num2))
+            // loaded as one group, numbered by tableGroupNumber from 0. The list is then replaced so
+            // each table is sent only once.
+            if (TriggerImportCommand(tableCount, totalTableCount))
             {
-                string groupName = GetGroupName(list2, num3);
-                SolutionHelper.ErrorLevel errorLevel = LaunchValfilImportNT(remoteSVGFolder, logFile, db, remoteSVGFolderBetweenQuote, ref msgErr, list2, groupName, num3);
+                string groupName = GetGroupName(groupOfTables, tableGroupNumber);
+                SolutionHelper.ErrorLevel errorLevel = LaunchValfilImportNT(remoteSVGFolder, logFile, db, curRemoteFolderToImport, ref bcpPath, groupOfTables, groupName, tableGroupNumber);
                 // ERROR is sticky: once set, later group results cannot lower it, while a WARNING
                 // can still be raised to ERROR by a later group.
                 if (errorLevel != SolutionHelper.ErrorLevel.OK && generalError != SolutionHelper.ErrorLevel.ERROR)
                 {
                     generalError = errorLevel;
                 }
-                num3++;
-                list2 = new List<string>();
+                tableGroupNumber++;
+                groupOfTables = new List<string>();
             }
             // ERROR can only be set when a group is flushed, so the loop stops right after the
             // failing group and later tables are never queued.
@@ -104,9 +104,9 @@ public partial class ApplicationHelper : ConfiguratorHelper
             }
         }
         // Integer percentage of the tables reached, truncated: 45 of 180 gives 25, and 179 of 180
-        // gives 99. If the loop stopped early, num counts only the tables reached.
-        int num4 = num * 100 / num2;
-        TraceHelper.Info($"{num:0000}/{num2:0000} tables loaded - {num4:00}%  - End of database load. (LibAdm.RunValfilImportFolderNT)");
+        // gives 99. If the loop stopped early, tableCount counts only the tables reached.
+        int percent = tableCount * 100 / totalTableCount;
+        TraceHelper.Info($"{tableCount:0000}/{totalTableCount:0000} tables loaded - {percent:00}%  - End of database load. (LibAdm.RunValfilImportFolderNT)");
         if (generalError == SolutionHelper.ErrorLevel.ERROR)
         {
             AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
@@ -130,22 +130,22 @@ public partial class ApplicationHelper : ConfiguratorHelper
             case "SQLSERVER":
                 // The using block closes the writer before break leaves the switch, so the .bat is
                 // flushed to disk before it is copied to the server.
-                using (StreamWriter streamWriter3 = new StreamWriter(localTempPath + Config.LocalPlatformSep + sequenceFilename + ".bat", append: false, Codage_8859_1))
+                using (StreamWriter batWriter = new StreamWriter(localTempPath + Config.LocalPlatformSep + sequenceFilename + ".bat", append: false, Codage_8859_1))
                 {
-                    streamWriter3.WriteLine(" ");
-                    streamWriter3.WriteLine("\"" + db.GetSqlCmdPath() + "\"  -S " + db.GetSqlInstanceString(DatabaseServer, SqlInstance) + "  /U " + db.GetSqlServerLogin() + "  /P %1 /d " + SqlBase + " /i \"" + remoteSVGFolder + "\\" + sequenceFilename + ".sql\"");
+                    batWriter.WriteLine(" ");
+                    batWriter.WriteLine("\"" + db.GetSqlCmdPath() + "\"  -S " + db.GetSqlInstanceString(DatabaseServer, SqlInstance) + "  /U " + db.GetSqlServerLogin() + "  /P %1 /d " + SqlBase + " /i \"" + remoteSVGFolder + "\\" + sequenceFilename + ".sql\"");
                     break;
                 }
             case "AURORAPGSQL":
                 {
-                    using StreamWriter streamWriter2 = new StreamWriter(localTempPath + Config.LocalPlatformSep + sequenceFilename + ".bat", append: false, Codage_8859_1);
+                    using StreamWriter batWriter = new StreamWriter(localTempPath + Config.LocalPlatformSep + sequenceFilename + ".bat", append: false, Codage_8859_1);
                     TraceHelper.Error("TODO: database type " + DbType + ". (LibAdm.RunValfilImportFolderNT)");
-                    streamWriter2.WriteLine(" ");
-                    string stringValue2 = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlport");
+                    batWriter.WriteLine(" ");
+                    string port = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlport");
                     // "exec " is prefixed only on UNIX, and -p is added only when a port is
                     // configured.
-                    string value = ((AdxAdmSolution.Platform != ConfigCST.CST_UNIX) ? string.Empty : "exec ") + " \"" + db.GetPSQLCmd() + "\"  -h " + db.GetPSQLString() + " " + (string.IsNullOrEmpty(stringValue2) ? "" : (" -p " + stringValue2 + " ")) + " -d " + SqlBase + "  -U " + db.GetAuroraPostgreSQLLogin() + "  -f \"" + remoteSVGFolder + seqSeparator + sequenceFilename + ".sql\"";
-                    streamWriter2.WriteLine(value);
+                    string psqlCommandLine = ((AdxAdmSolution.Platform != ConfigCST.CST_UNIX) ? string.Empty : "exec ") + " \"" + db.GetPSQLCmd() + "\"  -h " + db.GetPSQLString() + " " + (string.IsNullOrEmpty(port) ? "" : (" -p " + port + " ")) + " -d " + SqlBase + "  -U " + db.GetAuroraPostgreSQLLogin() + "  -f \"" + remoteSVGFolder + seqSeparator + sequenceFilename + ".sql\"";
+                    batWriter.WriteLine(psqlCommandLine);
                     break;
                 }
             default:
@@ -159,14 +159,14 @@ public partial class ApplicationHelper : ConfiguratorHelper
         if (!AdxAdmSolution.AdxSadfsqCli.IsServerConnected())
         {
             error = AdxAdmSolution.AdxSadfsqCli.Connect();
-            string text2 = "AdxAdmin " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ":" + AdxAdmSolution.AdxSadfsqCli.GetPort() + " connection : " + error;
+            string connectionMessage = "AdxAdmin " + AdxAdmSolution.AdxSadfsqCli.GetHostName() + ":" + AdxAdmSolution.AdxSadfsqCli.GetPort() + " connection : " + error;
             if (error == AdxServer.CST_RESPONSE_OK)
             {
-                TraceHelper.Info(text2);
+                TraceHelper.Info(connectionMessage);
             }
             else
             {
-                TraceHelper.Error(text2);
+                TraceHelper.Error(connectionMessage);
             }
         }
         error = AdxAdmSolution.AdxSadfsqCli.CopyFile(localTempPath + Config.LocalPlatformSep + sequenceFilename + ".bat", remoteSVGFolder + seqSeparator + sequenceFilename + ".bat");
@@ -273,12 +273,12 @@ public partial class ApplicationHelper : ConfiguratorHelper
     {
         // For RuntimeServer "SRV1", FolderName "DEMO" and FldType "X" this gives
         // <temp>\Components\SRV1_DEMO_APPLICATION_X\Scripts.
-        string text = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + "Components" + Config.LocalPlatformSep + RuntimeServer + "_" + FolderName + "_APPLICATION_" + FldType + Config.LocalPlatformSep + "Scripts";
-        if (createIfNotExists && !Directory.Exists(text))
+        string scriptsPath = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + "Components" + Config.LocalPlatformSep + RuntimeServer + "_" + FolderName + "_APPLICATION_" + FldType + Config.LocalPlatformSep + "Scripts";
+        if (createIfNotExists && !Directory.Exists(scriptsPath))
         {
-            Directory.CreateDirectory(text);
+            Directory.CreateDirectory(scriptsPath);
         }
-        return text;
+        return scriptsPath;
     }
 
     /// <summary>
@@ -288,7 +288,7 @@ public partial class ApplicationHelper : ConfiguratorHelper
     /// </summary>
     private string ImportCreateSequencesScriptAndDumpOracleNT(string scriptsPath, string adxFolderSeqWithoutExt, ref string dumpFile, string dumpLogFile, ref string command)
     {
-        string text = AdxServer.CST_RESPONSE_OK;
+        string result = AdxServer.CST_RESPONSE_OK;
         string stdout;
         string stderr;
         string remoteSVGFolder = GetSVGFolderPath(AdxAdmSolution.AdxSadfsqCli.PfSeparator);
@@ -309,18 +309,18 @@ public partial class ApplicationHelper : ConfiguratorHelper
                 DbVersion = AdxSolution.ComponentDatabase.GetStringValue("database.software.dbver");
                 // A classic .dmp file is preferred and loaded with imp. The .pdmp branch below is
                 // used only when SearchFile finds none.
-                text = SearchFile(remoteSVGFolder, "*.dmp");
-                TraceHelper.Info("Search dump file *.dmp in " + remoteSVGFolder + " : " + text);
-                string text2 = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + text;
-                if (text != "ERR_DATABASE_DUMP_FILE")
+                result = SearchFile(remoteSVGFolder, "*.dmp");
+                TraceHelper.Info("Search dump file *.dmp in " + remoteSVGFolder + " : " + result);
+                string dumpFilePath = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + result;
+                if (result != "ERR_DATABASE_DUMP_FILE")
                 {
-                    text = "OK";
-                    dumpFile = text2;
+                    result = "OK";
+                    dumpFile = dumpFilePath;
                     // The source schema is the dump file's base name: "SRC.dmp" gives fromuser=SRC
                     // touser=<FoldernameToImport>.
-                    string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(text2);
-                    TraceHelper.Info("Dump file found: " + text2 + "  Original schema: " + fileNameWithoutExtension + "  Target schema: " + FoldernameToImport + ". Tool '%ORACLE_HOME%\\bin\\imp.exe' will be launched.");
-                    command = command + "%ORACLE_HOME%\\bin\\imp.exe  " + oracleSystemLogin + "/" + oracleSystemPwd + " file=" + text2 + " buffer=500000 fromuser=" + fileNameWithoutExtension + " touser=" + FoldernameToImport + " commit=yes ignore=yes grants=no > " + dumpLogFile + " 2>&1 \r\n";
+                    string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(dumpFilePath);
+                    TraceHelper.Info("Dump file found: " + dumpFilePath + "  Original schema: " + fileNameWithoutExtension + "  Target schema: " + FoldernameToImport + ". Tool '%ORACLE_HOME%\\bin\\imp.exe' will be launched.");
+                    command = command + "%ORACLE_HOME%\\bin\\imp.exe  " + oracleSystemLogin + "/" + oracleSystemPwd + " file=" + dumpFilePath + " buffer=500000 fromuser=" + fileNameWithoutExtension + " touser=" + FoldernameToImport + " commit=yes ignore=yes grants=no > " + dumpLogFile + " 2>&1 \r\n";
                     // In cmd, "if errorlevel N" is true for any exit code of N or higher, so this
                     // pair matches exit code 1 only. For 1 the marker is written to stderr; for 0,
                     // or for 2 and above, nothing is written.
@@ -328,25 +328,25 @@ public partial class ApplicationHelper : ConfiguratorHelper
                 }
                 else
                 {
-                    string stringValue = AdxSolution.ComponentDatabase.GetStringValue("database.software.dbhome");
-                    string text3 = XmlComposantRuntime?.SelectSingleNode("/module/runtime.odbc.dbhome")?.InnerText;
-                    string text4 = XmlComposantRuntime?.SelectSingleNode("/module/runtime.odbc.forcedblink")?.InnerText;
+                    string dbHome = AdxSolution.ComponentDatabase.GetStringValue("database.software.dbhome");
+                    string runtimeDbHome = XmlComposantRuntime?.SelectSingleNode("/module/runtime.odbc.dbhome")?.InnerText;
+                    string forceDbLink = XmlComposantRuntime?.SelectSingleNode("/module/runtime.odbc.forcedblink")?.InnerText;
                     // ORACLE_HOME is overridden only when forcedblink is "true" and both homes are
                     // configured, so that impdp runs in the database's version.
-                    if (!string.IsNullOrEmpty(text4) && text4.Equals("true", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(text3) && !string.IsNullOrEmpty(stringValue))
+                    if (!string.IsNullOrEmpty(forceDbLink) && forceDbLink.Equals("true", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(runtimeDbHome) && !string.IsNullOrEmpty(dbHome))
                     {
-                        TraceHelper.Debug("Override ORACLE_HOME=" + stringValue + " to launch impdp in the same version.");
-                        command = command + "set ORACLE_HOME=" + stringValue + "\r\n";
-                        command = command + "set PATH=" + stringValue + "\\bin;%PATH%\r\n";
+                        TraceHelper.Debug("Override ORACLE_HOME=" + dbHome + " to launch impdp in the same version.");
+                        command = command + "set ORACLE_HOME=" + dbHome + "\r\n";
+                        command = command + "set PATH=" + dbHome + "\\bin;%PATH%\r\n";
                     }
                     // Second choice: a Data Pump file named after the target folder.
-                    text2 = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + FoldernameToImport;
-                    text = AdxAdmSolution.AdxSadfsqCli.IsFileExist(text2 + ".pdmp");
-                    if (text == AdxServer.CST_RESPONSE_OK)
+                    dumpFilePath = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + FoldernameToImport;
+                    result = AdxAdmSolution.AdxSadfsqCli.IsFileExist(dumpFilePath + ".pdmp");
+                    if (result == AdxServer.CST_RESPONSE_OK)
                     {
-                        text2 += ".pdmp";
-                        dumpFile = text2;
-                        TraceHelper.Info("Found dump file " + text2 + "  (LibAdm.RunValfilImportFolderNT)");
+                        dumpFilePath += ".pdmp";
+                        dumpFile = dumpFilePath;
+                        TraceHelper.Info("Found dump file " + dumpFilePath + "  (LibAdm.RunValfilImportFolderNT)");
                         // impdp reads dump files only through an Oracle directory object. One
                         // named <FoldernameToImport>_<FolderImportData> is created over the remote
                         // folder by a temporary script, which is deleted afterwards.
@@ -360,34 +360,34 @@ public partial class ApplicationHelper : ConfiguratorHelper
                     }
                     else
                     {
-                        text = AdxAdmSolution.AdxSadfsqCli.RunCmd("dir /b " + remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "*.pdmp", out stdout, out stderr);
-                        if (text != AdxServer.CST_RESPONSE_OK || stderr != string.Empty)
+                        result = AdxAdmSolution.AdxSadfsqCli.RunCmd("dir /b " + remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "*.pdmp", out stdout, out stderr);
+                        if (result != AdxServer.CST_RESPONSE_OK || stderr != string.Empty)
                         {
-                            TraceHelper.Error("Error when searching for dump file " + text + "  ... (LibAdm.RunValfilImportFolderNT)");
+                            TraceHelper.Error("Error when searching for dump file " + result + "  ... (LibAdm.RunValfilImportFolderNT)");
                             TraceHelper.Error(stdout);
                             TraceHelper.Error(stderr);
                             AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
                             return "ERR_DATABASE_DUMP_FILE";
                         }
                         stdout = stdout.Trim();
-                        text2 = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + stdout;
-                        text = AdxAdmSolution.AdxSadfsqCli.IsFileExist(text2);
-                        if (text == AdxServer.CST_RESPONSE_OK)
+                        dumpFilePath = remoteSVGFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + stdout;
+                        result = AdxAdmSolution.AdxSadfsqCli.IsFileExist(dumpFilePath);
+                        if (result == AdxServer.CST_RESPONSE_OK)
                         {
-                            TraceHelper.Info("Found dump file " + text2 + " (LibAdm.RunValfilImportFolderNT)");
-                            text2 = stdout;
+                            TraceHelper.Info("Found dump file " + dumpFilePath + " (LibAdm.RunValfilImportFolderNT)");
+                            dumpFilePath = stdout;
                             AdxAdmSolution.AdxSadfsqCli.PutFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql", "create or replace directory " + FoldernameToImport + "_" + FolderImportData + " as '" + remoteSVGFolder + "';\r\nexit;");
                             AdxAdmSolution.AdxSadfsqCli.RunCmd(command + "sqlplus -L " + oracleSystemLogin + "/" + oracleSystemPwd + " @" + AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + "\\dirsql.sql", out stdout, out stderr);
                             AdxAdmSolution.AdxSadfsqCli.DelFile(AdxAdmSolution.AdxSadfsqCli.AdxDirTmp + AdxAdmSolution.AdxSadfsqCli.PfSeparator + "dirsql.sql");
                             // The source schema is the file name up to the first dot: "SRC.pdmp"
                             // gives remap_schema=SRC:<FoldernameToImport>.
-                            string text5 = text2.Split('.')[0];
-                            command = command + "%ORACLE_HOME%\\bin\\impdp.exe " + oracleSystemLogin + "/" + oracleSystemPwd + " logfile=" + FoldernameToImport + ".log directory=" + FoldernameToImport + "_" + FolderImportData + " dumpfile=" + text2 + " remap_schema=" + text5 + ":" + FoldernameToImport + " content=DATA_ONLY 2>&1 \r\n";
+                            string sourceSchema = dumpFilePath.Split('.')[0];
+                            command = command + "%ORACLE_HOME%\\bin\\impdp.exe " + oracleSystemLogin + "/" + oracleSystemPwd + " logfile=" + FoldernameToImport + ".log directory=" + FoldernameToImport + "_" + FolderImportData + " dumpfile=" + dumpFilePath + " remap_schema=" + sourceSchema + ":" + FoldernameToImport + " content=DATA_ONLY 2>&1 \r\n";
                             command += "if errorlevel 1 if not errorlevel 2 echo \"ERR_DATABASE_DUMP_FILE\" 1>&2\r\n";
                         }
                         else
                         {
-                            TraceHelper.Error("Error when searching for dump file " + text + "  ... (LibAdm.RunValfilImportFolderNT)");
+                            TraceHelper.Error("Error when searching for dump file " + result + "  ... (LibAdm.RunValfilImportFolderNT)");
                             TraceHelper.Error(stdout);
                             AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
                             return "ERR_DATABASE_DUMP_FILE";
@@ -402,10 +402,10 @@ public partial class ApplicationHelper : ConfiguratorHelper
             // Runs on every exit, including the early error returns, so the .bat is always closed.
             if (streamWriter != null)
             {
-                ((IDisposable)streamWriter).Dispose();
+                streamWriter.Dispose();
             }
         }
-        return text;
+        return result;
     }
 
     private string SearchFile(string remoteFolder, string fileToSearch)
@@ -414,10 +414,10 @@ public partial class ApplicationHelper : ConfiguratorHelper
         string stderr;
         // Returns only the bare file name found, or ERR_DATABASE_DUMP_FILE. Any stderr output
         // counts as failure, even when the command itself reports success.
-        string text = ((AdxAdmSolution.AdxSadfsqCli.Platform == "UNIX") ? AdxAdmSolution.AdxSadfsqCli.RunCmd("cd " + remoteFolder + "\nls -1 " + fileToSearch, out stdout, out stderr) : AdxAdmSolution.AdxSadfsqCli.RunCmd("dir /b " + remoteFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + fileToSearch, out stdout, out stderr));
-        if (text != AdxServer.CST_RESPONSE_OK || !string.IsNullOrEmpty(stderr))
+        string result = ((AdxAdmSolution.AdxSadfsqCli.Platform == "UNIX") ? AdxAdmSolution.AdxSadfsqCli.RunCmd("cd " + remoteFolder + "\nls -1 " + fileToSearch, out stdout, out stderr) : AdxAdmSolution.AdxSadfsqCli.RunCmd("dir /b " + remoteFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + fileToSearch, out stdout, out stderr));
+        if (result != AdxServer.CST_RESPONSE_OK || !string.IsNullOrEmpty(stderr))
         {
-            TraceHelper.Error("Error when searching for dump file " + text + " ... (LibAdm.SearchFileWin)");
+            TraceHelper.Error("Error when searching for dump file " + result + " ... (LibAdm.SearchFileWin)");
             TraceHelper.Error(stdout);
             TraceHelper.Error(stderr);
             AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
@@ -425,14 +425,14 @@ public partial class ApplicationHelper : ConfiguratorHelper
         }
         // Trim drops the line break after the listed name before the name is joined to the folder.
         stdout = stdout.Trim();
-        string text2 = remoteFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + stdout;
+        string fullPath = remoteFolder + AdxAdmSolution.AdxSadfsqCli.PfSeparator + stdout;
         // The listed name must resolve to an existing file before it is returned.
-        text = AdxAdmSolution.AdxSadfsqCli.IsFileExist(text2);
-        if (text == AdxServer.CST_RESPONSE_OK)
+        result = AdxAdmSolution.AdxSadfsqCli.IsFileExist(fullPath);
+        if (result == AdxServer.CST_RESPONSE_OK)
         {
             return stdout;
         }
-        TraceHelper.Error("Error when searching for dump file " + text + "  ... (LibAdm.SearchFileWin)");
+        TraceHelper.Error("Error when searching for dump file " + result + "  ... (LibAdm.SearchFileWin)");
         TraceHelper.Error(stdout);
         AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
         return "ERR_DATABASE_DUMP_FILE";
