@@ -136,14 +136,14 @@ namespace BeldeLix.Console.Solution.Configurators
 				sw.WriteLine(" ");
 
 				// If Tablespace for SchemaBase already exists we don't create it.
-				string _RunVerifSchemaBase = RunVerifSchemaBase(ParentFldNameMain);
+				string response = RunVerifSchemaBase(ParentFldNameMain);
 
-				if (_RunVerifSchemaBase?.ToUpper() == "OK")
+				if (response?.ToUpper() == "OK")
 				{
 					TraceHelper.Info("Tablespace for folder " + ParentFldNameMain + " exists, it will not be created. (LibAdm.GenerationScriptsAppliNT)");
 					sw.WriteLine("rem Tablespace for folder " + ParentFldNameMain + " exists, it will not be created.");
 				}
-				else if (_RunVerifSchemaBase?.ToUpper() == "ERR_USER_CREATION")
+				else if (response?.ToUpper() == "ERR_USER_CREATION")
 				{
 					// Création du schema base pour Oracle
 					string cmde = "Call \"" + X3RuntimeDir + "\\ebin\\adcrapora.bat\" 250 120 " + ParentFldNameMain + " " + ParentFldNameMain + " %1" + " " + ParentFldNameMain + " " + OraSid + " \"" + GetX3RuntimeTmpDir("\\") + "\"";
@@ -176,11 +176,11 @@ namespace BeldeLix.Console.Solution.Configurators
 						sw.WriteLine(cmde);
 						// The upload happens now, while the batch only names the file. A failed
 						// PutFile status replaces the check result and is returned.
-						_RunVerifSchemaBase = Create_ADX_SYSRoles(GetX3RuntimeTmpDir("\\") + "\\roles.sql");
-						if (_RunVerifSchemaBase != AdxServer.CST_RESPONSE_OK)
+						response = Create_ADX_SYSRoles(GetX3RuntimeTmpDir("\\") + "\\roles.sql");
+						if (response != AdxServer.CST_RESPONSE_OK)
 						{
-							TraceHelper.Error("Error in creation database roles" + _RunVerifSchemaBase + ". (LibAdm.GenerationScriptsAppliNT)" + Config.LocalPlatformBr);
-							return _RunVerifSchemaBase;
+							TraceHelper.Error("Error in creation database roles" + response + ". (LibAdm.GenerationScriptsAppliNT)" + Config.LocalPlatformBr);
+							return response;
 						}
 					}
 					else
@@ -194,8 +194,8 @@ namespace BeldeLix.Console.Solution.Configurators
 				}
 				else
 				{
-					TraceHelper.Error("Error while detecting tablespace existence for folder " + ParentFldNameMain + " : " + _RunVerifSchemaBase + ". (LibAdm.GenerationScriptsAppliNT)");
-					return _RunVerifSchemaBase;
+					TraceHelper.Error("Error while detecting tablespace existence for folder " + ParentFldNameMain + " : " + response + ". (LibAdm.GenerationScriptsAppliNT)");
+					return response;
 				}
 				sw.WriteLine(" ");
 				sw.WriteLine("Rem *****************************************************");
@@ -225,13 +225,13 @@ namespace BeldeLix.Console.Solution.Configurators
 				sw.WriteLine("Call \"{0}\\bin\\env.bat\"", X3RuntimeDir);
 
 				// Si la base et le user existe on passe
-				string _RunVerifSchemaBase = RunVerifSchemaBase(ParentFldNameMain);
-				if (_RunVerifSchemaBase?.ToUpper() == AdxServer.CST_RESPONSE_OK)
+				string response = RunVerifSchemaBase(ParentFldNameMain);
+				if (response?.ToUpper() == AdxServer.CST_RESPONSE_OK)
 				{
 					TraceHelper.Info("User for folder " + _MainFldName + " exists, it will not be created. (LibAdm.GenerationScriptsAppliNT)");
 					sw.WriteLine("rem User for folder " + _MainFldName + " exists, it will not be created.");
 				}
-				else if (_RunVerifSchemaBase?.ToUpper() == "ERR_USER_CREATION")
+				else if (response?.ToUpper() == "ERR_USER_CREATION")
 				{
 					// Kept as a variable, so cmd expands it when the batch runs, after env.bat has
 					// been called.
@@ -257,8 +257,8 @@ namespace BeldeLix.Console.Solution.Configurators
 				}
 				else
 				{
-					TraceHelper.Error("Error while detecting user existence for folder " + _MainFldName + " : " + _RunVerifSchemaBase + ". (LibAdm.GenerationScriptsAppliNT)");
-					return _RunVerifSchemaBase;
+					TraceHelper.Error("Error while detecting user existence for folder " + _MainFldName + " : " + response + ". (LibAdm.GenerationScriptsAppliNT)");
+					return response;
 				}
 				// The .end marker is written into FILPLAT after the Call line, including when the
 				// user already exists and no creation line was written.
@@ -278,8 +278,8 @@ namespace BeldeLix.Console.Solution.Configurators
 			TraceHelper.Error("AURORAPGSQL: TODO GenerationScriptsAppliNTCrUsrBatPostgreSQL");
 
 			// Si la base et le user existent déjà, on passe.
-			string _RunVerifSchemaBase = RunVerifSchemaBase(ParentFldNameMain);
-			if (_RunVerifSchemaBase?.ToUpper() == AdxServer.CST_RESPONSE_OK)
+			string response = RunVerifSchemaBase(ParentFldNameMain);
+			if (response?.ToUpper() == AdxServer.CST_RESPONSE_OK)
 			{
 				userAlreadyExists = true;
 				TraceHelper.Info("User for folder " + _MainFldName + " exists, it will NOT be created. (LibAdm.GenerationScriptsAppliNT)");
@@ -294,7 +294,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				sw.WriteLine("REM ");
 				sw.WriteLine("Call \"{0}\\bin\\env.bat\"", X3RuntimeDir);
 
-				if (_RunVerifSchemaBase?.ToUpper() == "ERR_USER_CREATION")
+				if (response?.ToUpper() == "ERR_USER_CREATION")
 				{
 					// Expanded when the batch runs, not here.
 					string tmpDir = "%TMPDIR%";
@@ -304,8 +304,8 @@ namespace BeldeLix.Console.Solution.Configurators
 				}
 				else
 				{
-					TraceHelper.Error("Error while detecting user existence for folder " + _MainFldName + " : " + _RunVerifSchemaBase + ". (LibAdm.GenerationScriptsAppliNT)");
-					return _RunVerifSchemaBase;
+					TraceHelper.Error("Error while detecting user existence for folder " + _MainFldName + " : " + response + ". (LibAdm.GenerationScriptsAppliNT)");
+					return response;
 				}
 			}
 

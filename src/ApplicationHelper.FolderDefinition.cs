@@ -391,17 +391,17 @@ namespace BeldeLix.Console.Solution.Configurators
 						TraceHelper.Warning("Trying to start Runtime service " + runtime.Name + ", " + runtimeServer.GetHostName() + " ... ");
 
 						// Start Runtime server from X3 Service administration
-						string intL = runtimeHelper.StartRuntime(runtime, runtimeServer, out string ResStr, out string strGLOBERROR);
+						string strStartResult = runtimeHelper.StartRuntime(runtime, runtimeServer, out string ResStr, out string strGLOBERROR);
 						// A start counts as successful only with "OK" and an empty global error.
 						// After a successful start no reconnect is tried here, so false is
 						// returned while wResu still holds the failed connect result.
-						if (intL == "OK" && string.IsNullOrEmpty(strGLOBERROR))
+						if (strStartResult == "OK" && string.IsNullOrEmpty(strGLOBERROR))
 						{ TraceHelper.Info("Runtime service " + runtime.Name + " started, " + runtimeServer.GetHostName() + " " + runtimeServer.GetPort()); }
 						else
 						{
-							TraceHelper.Warning("Error: Could NOT start runtime service " + runtime.Name + ", " + runtimeServer.GetHostName() + " " + runtimeServer.GetPort() + ". Mesg : " + intL + "  - " + strGLOBERROR + " ");
+							TraceHelper.Warning("Error: Could NOT start runtime service " + runtime.Name + ", " + runtimeServer.GetHostName() + " " + runtimeServer.GetPort() + ". Mesg : " + strStartResult + "  - " + strGLOBERROR + " ");
 							TraceHelper.Warning(ResourceHelper.GetText(Cfg).GetText("errBoSupInit") + " (LibAdm.TestRuntimeConnection)");
-							TraceHelper.Warning(intL + " (LibAdm.TestRuntimeConnection)");
+							TraceHelper.Warning(strStartResult + " (LibAdm.TestRuntimeConnection)");
 							blnResult = true;
 						}
 					}

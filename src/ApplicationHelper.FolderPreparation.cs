@@ -191,7 +191,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (!BUpdate)
                 {
                     string response;
-                    string tmpCreationBaseUserExist;
+                    string rolesResponse;
                     string orasidOpt;
 
                     switch (DbType?.ToUpper())
@@ -261,11 +261,11 @@ namespace BeldeLix.Console.Solution.Configurators
                                         sw.Write("sqlplus \"" + solutionHelper.GetOracleInternalLogin() + "/$2 as sysdba\"  @" + GetX3RuntimeTmpDir(pfSep) + pfSep + "roles.sql \n");
                                         sw.Write("\n");
                                         sw.Write(orasidOpt);
-                                        tmpCreationBaseUserExist = Create_ADX_SYSRoles(GetX3RuntimeTmpDir(pfSep) + pfSep + "roles.sql");
-                                        if (tmpCreationBaseUserExist != AdxServer.CST_RESPONSE_OK)
+                                        rolesResponse = Create_ADX_SYSRoles(GetX3RuntimeTmpDir(pfSep) + pfSep + "roles.sql");
+                                        if (rolesResponse != AdxServer.CST_RESPONSE_OK)
                                         {
-                                            TraceHelper.Error("Error in creation database roles" + tmpCreationBaseUserExist + ". (LibAdm.GenerationScriptsAppliUnix)" + Config.LocalPlatformBr);
-                                            return tmpCreationBaseUserExist;
+                                            TraceHelper.Error("Error in creation database roles" + rolesResponse + ". (LibAdm.GenerationScriptsAppliUnix)" + Config.LocalPlatformBr);
+                                            return rolesResponse;
                                         }
                                     }
                                     else
@@ -474,8 +474,8 @@ namespace BeldeLix.Console.Solution.Configurators
                 strSend = "rmdir /S /Q \"" + folderPath + "\"\r\n";
                 strSend += "mkdir \"" + folderPath + "\"\r\n";
             }
-            string response, errLevel, errorText;
-            response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out errLevel, out errorText);
+            string response, stdOutput, errorText;
+            response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out stdOutput, out errorText);
             // Any output on the error stream counts as a failure, even when the server answers OK.
             if (response != AdxServer.CST_RESPONSE_OK
                 || !string.IsNullOrEmpty(errorText))
@@ -486,12 +486,12 @@ namespace BeldeLix.Console.Solution.Configurators
                     && !AdxAdmSolution.AdxSadfsqCli.GetExecutionUser().Equals("root"))
                 {
                     TraceHelper.Warning("Retrying as sudoer (" + AdxAdmAdxInstall.AdxSadfsqCli.GetExecutionUser() + ")...");
-                    response = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(strSend, true, out errLevel, out errorText);
+                    response = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(strSend, true, out stdOutput, out errorText);
                 }
                 else
                 {
                     TraceHelper.Warning("Error while deleting and creating directory \"" + folderPath + "\" " + response + ". Retrying... " + Config.LocalPlatformBr + errorText);
-                    response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out errLevel, out errorText);
+                    response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out stdOutput, out errorText);
                 }
                 if (response != AdxServer.CST_RESPONSE_OK
                     || !string.IsNullOrEmpty(errorText))
@@ -572,8 +572,8 @@ namespace BeldeLix.Console.Solution.Configurators
                     // Without the execute bit the copied .sh could not be launched. Any output on
                     // the error stream is treated as a failure.
                     string strSend = "chmod 755 " + adxCreateX3Path;
-                    string errLevel, errorText;
-                    response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out errLevel, out errorText);
+                    string stdOutput, errorText;
+                    response = AdxAdmSolution.AdxSadfsqCli.RunCmd(strSend, out stdOutput, out errorText);
                     if (response != AdxServer.CST_RESPONSE_OK || errorText != string.Empty)
                     {
                         TraceHelper.Error("Error while granting rights on file '" + adxCreateX3Path + "' : " + response + ". (LibAdm.TransferScriptsApplication)" + Config.LocalPlatformBr + errorText);
@@ -704,9 +704,9 @@ namespace BeldeLix.Console.Solution.Configurators
         /// Event handler for the configurator trace. Each message is written to the log at Info
         /// level.
         /// </summary>
-        public void MonitorRuntimeTrace(Object sender, TraceWriteEventArgs ex)
+        public void MonitorRuntimeTrace(Object sender, TraceWriteEventArgs e)
         {
-            TraceHelper.Info(ex.StrMessage);
+            TraceHelper.Info(e.StrMessage);
         }
     }
 }

@@ -321,15 +321,15 @@ namespace BeldeLix.Console.Solution.Configurators
       RuntimeConfigurator wRuntimeAdxInstall;
 
       // Chemin local de dépôt de la config du runtime principal
-      string wRmtePath = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + @"Components" + Config.LocalPlatformSep + this.RuntimeServer + "_" + this.X3RuntimeName + "_MAIN";
+      string wLocalPath = ResourceHelper.GetTempDirectory(Cfg) + Config.LocalPlatformSep + @"Components" + Config.LocalPlatformSep + this.RuntimeServer + "_" + this.X3RuntimeName + "_MAIN";
       // The working directory is always recreated empty, so no config from an earlier run is
       // picked up.
-      if (!Directory.Exists(wRmtePath))
-        Directory.CreateDirectory(wRmtePath);
+      if (!Directory.Exists(wLocalPath))
+        Directory.CreateDirectory(wLocalPath);
       else
       {
-        Directory.Delete(wRmtePath, true);
-        Directory.CreateDirectory(wRmtePath);
+        Directory.Delete(wLocalPath, true);
+        Directory.CreateDirectory(wLocalPath);
       }
 
 	    try

@@ -164,7 +164,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			TraceHelper.Info("Launching " + createUserFile + " ... (LibAdm.RunBaseImportFolderCommon)");
 			// This prefix names the database log that is reported when the schema check fails. It
 			// is overwritten for each database type.
-			var dbNameEscaped = "adcrapss7";
+			var dbLogPrefix = "adcrapss7";
 			switch (DbType?.ToUpper())
 			{
 				case "ORACLE":
@@ -172,7 +172,7 @@ namespace BeldeLix.Console.Solution.Configurators
 					// other types append both stderr and stdout to it.
 					strComm = wRepFilplat + sep + createUserFile + "  " + hlp.GetOracleSystemPwd() + " " +
 									 hlp.GetOracleInternalPwd() + " " + hlp.GetSqlServerDbFolderPwd() + "  > " + wRepFilplat + sep + tmpFile;
-					dbNameEscaped = "adcrapora";
+					dbLogPrefix = "adcrapora";
 					break;
 
 				case "AZUREPOOL":
@@ -186,7 +186,7 @@ namespace BeldeLix.Console.Solution.Configurators
 					{
 						strComm = strComm + " > " + wRepFilplat + sep + tmpFile;
 					}
-					dbNameEscaped = "adcrapss7";
+					dbLogPrefix = "adcrapss7";
 					break;
 
 				case "AURORAPGSQL":
@@ -201,7 +201,7 @@ namespace BeldeLix.Console.Solution.Configurators
 					{
 						strComm = strComm + " > " + wRepFilplat + sep + tmpFile;
 					}
-					dbNameEscaped = "adcrappgs";
+					dbLogPrefix = "adcrappgs";
 					break;
 
 				default:
@@ -254,7 +254,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			{
 				string tmpFileFullPath = wRepFilplat + sep + tmpFile;
 				string dbLog = GetX3RuntimeTmpDir(sep)
-							+ sep + dbNameEscaped + "_" + FoldernameToImport + ".log";
+							+ sep + dbLogPrefix + "_" + FoldernameToImport + ".log";
 				TraceHelper.Error("Error while creating database schema for '" + FoldernameToImport + "' folder. Please check files " + tmpFileFullPath + " and " + dbLog + " on server. (LibAdm.RunBaseImportFolderCommon)");
 				var fileHelper = new AdxAdmFileHelper(this.AdxAdmAdxInstall, this.TraceHelper);
 				TraceHelper.Info("Read " + tmpFileFullPath);
@@ -503,10 +503,10 @@ namespace BeldeLix.Console.Solution.Configurators
 			out string strErr, out string strComm)
 		{
 			createSrfFile = "_adxcreatesrf.sh";
-			var psFileContent = ParseHelper.ReadResource(typeof(ModuleSolution), "BeldeLix.Console.Solution.Configurators._adxcreatesrf.sh", true);
+			var shFileContent = ParseHelper.ReadResource(typeof(ModuleSolution), "BeldeLix.Console.Solution.Configurators._adxcreatesrf.sh", true);
 			var sep = AdxAdmSolution.AdxSadfsqCli.PfSeparator;
-			var psFullPath = wRepFilplat + sep + createSrfFile;
-			var wReturn = AdxAdmSolution.AdxSadfsqCli.PutFile(psFullPath, psFileContent);
+			var shFullPath = wRepFilplat + sep + createSrfFile;
+			var wReturn = AdxAdmSolution.AdxSadfsqCli.PutFile(shFullPath, shFileContent);
 			// The fallback puts the file in the runtime temp directory, then moves it as sudoer.
 			// Only the result of the move is kept.
 			if (wReturn != AdxServer.CST_RESPONSE_OK)
@@ -514,19 +514,19 @@ namespace BeldeLix.Console.Solution.Configurators
 				// Retry with sudoer
 				TraceHelper.Warning("Retrying as sudoer (" + AdxAdmSolution.AdxSadfsqCli.GetExecutionUser() + ") .....");
 				var remoteFilename = GetX3RuntimeTmpDir(sep) + sep + createSrfFile;
-				wReturn = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteFilename, psFileContent);
-				wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("mv \"" + remoteFilename + "\" \"" + psFullPath + "\"", asSudoer: true, out strOut, out strErr);
+				wReturn = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteFilename, shFileContent);
+				wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("mv \"" + remoteFilename + "\" \"" + shFullPath + "\"", asSudoer: true, out strOut, out strErr);
 			}
 
 			// Checked GRANT all on file _adxcreatesrf.sh
-			wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd("chmod 755 \"" + psFullPath + "\"", out strOut, out strErr);
+			wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd("chmod 755 \"" + shFullPath + "\"", out strOut, out strErr);
 			if (wReturn != AdxServer.CST_RESPONSE_OK || strErr != string.Empty)
 			{
 				TraceHelper.Warning("Retrying as sudoer (" + AdxAdmSolution.AdxSadfsqCli.GetExecutionUser() + ") .....");
-				wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("chmod 755 \"" + psFullPath + "\"", asSudoer: true, out strOut, out strErr);
+				wReturn = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd("chmod 755 \"" + shFullPath + "\"", asSudoer: true, out strOut, out strErr);
 				if (wReturn != AdxServer.CST_RESPONSE_OK || strErr != string.Empty)
 				{
-					TraceHelper.Error("Error while granting rights on file " + psFullPath + " : " + wReturn + ". (LibAdm.CreateFolderDef)" + Config.LocalPlatformBr + strErr);
+					TraceHelper.Error("Error while granting rights on file " + shFullPath + " : " + wReturn + ". (LibAdm.CreateFolderDef)" + Config.LocalPlatformBr + strErr);
 				}
 			}
 
@@ -534,7 +534,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			TraceHelper.Info("Processing srf files ... (LibAdm.CreateSrfFiles)");
 			var dbType = GetDbTypeId();
 			// For example: /bin/sh <folder>/_adxcreatesrf.sh "<folder>"  5  <runtime dir>.
-			strComm = String.Format("/bin/sh {0} \"{1}\"  {2}  {3}", psFullPath, wRepFilplat,
+			strComm = String.Format("/bin/sh {0} \"{1}\"  {2}  {3}", shFullPath, wRepFilplat,
 									   dbType, X3RuntimeDir);
 
 			wReturn = AdxAdmSolution.AdxSadfsqCli.RunCmd(strComm, out strOut, out strErr);
@@ -603,7 +603,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			}
 
 			// Parsing out and warning datas
-			var dictionnary = new Dictionary<string, string>();
+			var dictionary = new Dictionary<string, string>();
 			using (StringReader reader = new StringReader(strOut))
 			{
 				string line;
@@ -613,9 +613,9 @@ namespace BeldeLix.Console.Solution.Configurators
 					if (temp.Length >= 2)
 					{
 						var key = temp[0]?.Trim();
-						if (!dictionnary.ContainsKey(key))
+						if (!dictionary.ContainsKey(key))
 						{
-							dictionnary.Add(key, temp[1]?.Trim());
+							dictionary.Add(key, temp[1]?.Trim());
 						}
 					}
 				}
@@ -623,9 +623,9 @@ namespace BeldeLix.Console.Solution.Configurators
 
 			// A TOTALSIZE that fails to parse leaves totalSize at 0 but takes the else branch, so
 			// it is reported as checked data rather than as empty.
-			if (dictionnary.ContainsKey("TOTALSIZE") && dictionnary["TOTALSIZE"] != null)
+			if (dictionary.ContainsKey("TOTALSIZE") && dictionary["TOTALSIZE"] != null)
 			{
-				if (Int64.TryParse(dictionnary["TOTALSIZE"], out long totalSize) && totalSize == 0)
+				if (Int64.TryParse(dictionary["TOTALSIZE"], out long totalSize) && totalSize == 0)
 				{
 					TraceHelper.Warning("Be carreful, you don't have any data to import (.dat files) or data size are empty.");
 					TraceHelper.Warning("This folder probably contains data in native dump, or you didn't export data.");
@@ -636,21 +636,21 @@ namespace BeldeLix.Console.Solution.Configurators
 					TraceHelper.Info("Data from '" + GetSVGFolderPath(sep) + "', server '" + AdxAdmSolution.AdxSadfsqCli.GetHostName() + "' checked. ");
 					// The size is shown in KB, padded to nine digits in groups of three. For
 					// example, 5000000 bytes / 1024 = 4882 prints "000 004 882".
-					TraceHelper.Info((totalSize / 1024).ToString("000 000 000", CultureInfo.InvariantCulture) + " KB data to import, " + dictionnary["FILESCOUNT"] + " .dat file(s)");
+					TraceHelper.Info((totalSize / 1024).ToString("000 000 000", CultureInfo.InvariantCulture) + " KB data to import, " + dictionary["FILESCOUNT"] + " .dat file(s)");
 				}
 			}
 
-			if (dictionnary.ContainsKey("FREESPACE") && dictionnary["FREESPACE"] != null)
+			if (dictionary.ContainsKey("FREESPACE") && dictionary["FREESPACE"] != null)
 			{
-				if (Int64.TryParse(dictionnary["FREESPACE"], out long freeSpace))
+				if (Int64.TryParse(dictionary["FREESPACE"], out long freeSpace))
 				{
 					TraceHelper.Info((freeSpace / 1024).ToString("000 000 000", CultureInfo.InvariantCulture) + " KB of free space.");
 				}
 			}
 
-			if (dictionnary.ContainsKey("WARNING") && dictionnary["WARNING"] != null)
+			if (dictionary.ContainsKey("WARNING") && dictionary["WARNING"] != null)
 			{
-				TraceHelper.Warning(dictionnary["WARNING"]);
+				TraceHelper.Warning(dictionary["WARNING"]);
 			}
 
 			// Once the script has run, the result is always OK. Sizes, free space and warnings are

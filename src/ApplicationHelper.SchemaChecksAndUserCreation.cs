@@ -132,10 +132,10 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 string wBuffer = new StreamReader(stream).ReadToEnd();
                 StringReader reader = new StringReader(wBuffer);
-                bool adxCreateEnd = false;
-                bool adxUsageEnd = false;
-                bool adxSysCreateEnd = false;
-                bool adxSysUsageEnd = false;
+                bool adxCreateFound = false;
+                bool adxUsageFound = false;
+                bool adxSysCreateFound = false;
+                bool adxSysUsageFound = false;
                 // Reads until ReadLine returns null. Empty output leaves every flag false and ends
                 // in ERR_USER_CREATION.
                 for (; ; )
@@ -168,24 +168,24 @@ namespace BeldeLix.Console.Solution.Configurators
                             if (strElem[1] == lowerSchemaName + "_adx" && strElem[2] == "CREATE" && strElem[3] == lowerSchemaName)
                             {
                                 if (Config.GDEBUG) TraceHelper.Info("found CREATE: " + line);
-                                adxCreateEnd = true;
+                                adxCreateFound = true;
                             }
                             else if (strElem[1] == lowerSchemaName + "_adx" && strElem[2] == "USAGE" && strElem[3] == lowerSchemaName)
                             {
                                 if (Config.GDEBUG) TraceHelper.Info("found CONTROL: " + line);
-                                adxUsageEnd = true;
+                                adxUsageFound = true;
                             }
                             else if (strElem[1] == lowerSchemaName + "_adx_sys" && strElem[2] == "CREATE" && strElem[3] == lowerSchemaName)
                             {
                                 if (Config.GDEBUG) TraceHelper.Info("found CREATE: " + line);
-                                adxSysCreateEnd = true;
+                                adxSysCreateFound = true;
                             }
                             else if (strElem[1] == lowerSchemaName + "_adx_sys" && strElem[2] == "USAGE")
                             {
                                 if (strElem[3] == lowerSchemaName)
                                 {
                                     if (Config.GDEBUG) TraceHelper.Info("found CONTROL: " + line);
-                                    adxSysUsageEnd = true;
+                                    adxSysUsageFound = true;
                                 }
                             }
 
@@ -196,13 +196,13 @@ namespace BeldeLix.Console.Solution.Configurators
                 // The "_adx" role must hold both CREATE and USAGE on the schema. The "_adx_sys"
                 // role is required only when parentFolder is true, which RunVerifSchemaBase sets
                 // for "x3" and "gx".
-                if (!adxCreateEnd || !adxUsageEnd || (parentFolder && (!adxSysCreateEnd || !adxSysUsageEnd)))
+                if (!adxCreateFound || !adxUsageFound || (parentFolder && (!adxSysCreateFound || !adxSysUsageFound)))
                 {
                     TraceHelper.Info("Database user '" + lowerSchemaName + "' and roles are not available.  (SchemaBaseAuroraPostgreSQLOK)");
-                    string readableSQLOutput = (_MainFldName) + "_adx " + "CREATE" + " : " + (adxCreateEnd ? "OK" : "Not found") + " \n";
-                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "USAGE" + " : " + (adxUsageEnd ? "OK" : "Not found") + " \n";
-                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "CREATE" + " : " + (adxSysCreateEnd ? "OK" : "Not found") + " \n";
-                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "USAGE" + " : " + (adxSysUsageEnd ? "OK" : "Not found") + " \n";
+                    string readableSQLOutput = (_MainFldName) + "_adx " + "CREATE" + " : " + (adxCreateFound ? "OK" : "Not found") + " \n";
+                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "USAGE" + " : " + (adxUsageFound ? "OK" : "Not found") + " \n";
+                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "CREATE" + " : " + (adxSysCreateFound ? "OK" : "Not found") + " \n";
+                    readableSQLOutput += (lowerSchemaName) + "_adx " + " " + "USAGE" + " : " + (adxSysUsageFound ? "OK" : "Not found") + " \n";
                     TraceHelper.Info("Database schema checked : user '" + lowerSchemaName + "' and roles '" + lowerSchemaName + "_adx' not found (SchemaBaseAuroraPostgreSQLOK)");
                     TraceHelper.Debug(sqlResultOutput);
                     TraceHelper.Debug(readableSQLOutput);

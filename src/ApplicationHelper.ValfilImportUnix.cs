@@ -310,26 +310,26 @@ namespace BeldeLix.Console.Solution.Configurators
             string outerr;
             string strOut;
 
-            string remoteCommonFile = GetSVGFolderPath(pfSep) + pfSep + "_listsequences.ps1";
+            string remoteListSequencesFile = GetSVGFolderPath(pfSep) + pfSep + "_listsequences.ps1";
             string tempScript = ParseHelper.ReadResource(typeof(ModuleSolution), "BeldeLix.Console.Solution.Configurators._listsequences.ps1");
-            string strCr = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteCommonFile, tempScript);
+            string strCr = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteListSequencesFile, tempScript);
             if (strCr != AdxServer.CST_RESPONSE_OK)
             {
-                TraceHelper.Error($"Could Not put file {remoteCommonFile} (GenScriptsImportFolderNT)");
+                TraceHelper.Error($"Could Not put file {remoteListSequencesFile} (GenScriptsImportFolderNT)");
                 return strCr;
             }
 
-            const string somefilename = "_common.ps1";
-            string remoteSomeFilename =  GetSVGFolderPath(pfSep) + pfSep + somefilename;
-            tempScript = ParseHelper.ReadResource(typeof(ModuleSolution), $"BeldeLix.Console.Solution.Configurators.{somefilename}");
-            strCr = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteSomeFilename, tempScript);
+            const string commonScriptName = "_common.ps1";
+            string remoteCommonScriptFile =  GetSVGFolderPath(pfSep) + pfSep + commonScriptName;
+            tempScript = ParseHelper.ReadResource(typeof(ModuleSolution), $"BeldeLix.Console.Solution.Configurators.{commonScriptName}");
+            strCr = AdxAdmSolution.AdxSadfsqCli.PutFile(remoteCommonScriptFile, tempScript);
             if (strCr != AdxServer.CST_RESPONSE_OK)
             {
-                TraceHelper.Error($"Could Not put file {remoteSomeFilename} (GenScriptsImportFolderNT)");
+                TraceHelper.Error($"Could Not put file {remoteCommonScriptFile} (GenScriptsImportFolderNT)");
                 return strCr;
             }
 
-            TraceHelper.Info($"Creation of {remoteCommonFile}, {somefilename} done");
+            TraceHelper.Info($"Creation of {remoteListSequencesFile}, {commonScriptName} done");
             
             string argPs = $"-Source \"{ GetSVGFolderPath(pfSep)}\" ";
                    argPs += $" -LstFilPlat \"{wRepFilplat}{pfSep}{wLstFilPlat}\" ";
@@ -345,11 +345,11 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // UNIX servers run the script with PowerShell Core, the others with Windows
                 // PowerShell.
-                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsCoreScriptFile(remoteCommonFile ?? "", argPs, out strOut, out outerr);
+                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsCoreScriptFile(remoteListSequencesFile ?? "", argPs, out strOut, out outerr);
             }
             else
             {
-                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsScriptFile(remoteCommonFile, argPs, out strOut, out outerr);
+                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsScriptFile(remoteListSequencesFile, argPs, out strOut, out outerr);
             }
 
             // Non-empty stderr also counts as failure. The script's own error trace is shown when
@@ -507,7 +507,7 @@ namespace BeldeLix.Console.Solution.Configurators
         private string GetValFilImportCommandsUnix(string folderToImport, string wRepFilplatSVGFolder, string wFldDirImport, List<string> tablesList, string groupName)
         {
             StringBuilder scriptBuilder = new StringBuilder();
-            bool hasMinimumStorageValFilOption = SolutionHelper.ValfilVerbose();
+            bool valfilVerbose = SolutionHelper.ValfilVerbose();
             using (StringWriter scriptWriter = new StringWriter(scriptBuilder))
             {
                 // The script loads the runtime .profile and sets ADXDIR so that valfil is found
@@ -586,11 +586,11 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (OriginalSize)
                 {
                     scriptWriter.Write("INITIALSTORAGE=`awk '{if(NR==4) print $2}' " + $"{wFldDirImport}/FIL/" + "${TABLE}.srf`\n");
-                    scriptWriter.Write(" " + valfilCmd + " " + (hasMinimumStorageValFilOption ? "-h" : "-s") + " " + (DbType == $"{Databasetype.ORACLE}" ? "-t3" : "") + "  -o " + "\"Storage (Initial $INITIALSTORAGE)\"  " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
+                    scriptWriter.Write(" " + valfilCmd + " " + (valfilVerbose ? "-h" : "-s") + " " + (DbType == $"{Databasetype.ORACLE}" ? "-t3" : "") + "  -o " + "\"Storage (Initial $INITIALSTORAGE)\"  " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
                 }
                 else
                 {
-                    scriptWriter.Write(" " + valfilCmd + (hasMinimumStorageValFilOption ? " -h" : " -s") + " " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
+                    scriptWriter.Write(" " + valfilCmd + (valfilVerbose ? " -h" : " -s") + " " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
                 }
                 // The .sr_ source is removed only after both copies to .srf above, which are its
                 // only uses in this loop.

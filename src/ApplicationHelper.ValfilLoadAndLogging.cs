@@ -155,7 +155,7 @@ namespace BeldeLix.Console.Solution.Configurators
             // A Linux runtime takes "/" paths and single-quoted arguments for PowerShell Core.
             // Windows takes "\" and double quotes.
             var separator = solutionHelper.IsLinuxRuntimePlatform() ? "/" : "\\";
-            var quotDble = solutionHelper.IsLinuxRuntimePlatform() ? "'" : "\"";
+            var quote = solutionHelper.IsLinuxRuntimePlatform() ? "'" : "\"";
             var psFilName = "_valfilmanager.import.ps1";
             var fullPsFilName = wRepFilplat + separator + psFilName;
             var treatmentScript = "_valfil.import.ps1";
@@ -195,15 +195,15 @@ namespace BeldeLix.Console.Solution.Configurators
             TraceHelper.Debug(string.Format("Executing script '{0}' on host '{1}', {2} table(s)",
                 fullPsFilName, AdxAdmSolution.AdxSadfsqCli.GetHostName(), tablesList.Count));
             AdxAdmSolution.AdxSadfsqCli.SetLongTimeout();
-            var args = "-SVGDirectory " + quotDble + wRepFilplat + quotDble + "  "
-                + "-FolderName " + quotDble + folderName + quotDble + "  "
-                + "-FolderRootDirectory " + quotDble + wFldDirImport + quotDble + " " +
+            var args = "-SVGDirectory " + quote + wRepFilplat + quote + "  "
+                + "-FolderName " + quote + folderName + quote + "  "
+                + "-FolderRootDirectory " + quote + wFldDirImport + quote + " " +
                 string.Format(" -NoData {0} ", NoSVGData ? 1 : 0)
-                + " -RuntimeDirectory " + quotDble + X3RuntimeDir + quotDble + "   " +
-                "-GroupName " + quotDble + groupName + quotDble + "  " +
-                "-SrfExtension " + quotDble + srfSourceExtension + quotDble + " " +
+                + " -RuntimeDirectory " + quote + X3RuntimeDir + quote + "   " +
+                "-GroupName " + quote + groupName + quote + "  " +
+                "-SrfExtension " + quote + srfSourceExtension + quote + " " +
                 string.Format(" -AppendLogFile {0}", groupNumber > 0 ? 1 : 0)
-                + " -DbType " + quotDble + this.DbType + quotDble + " " +
+                + " -DbType " + quote + this.DbType + quote + " " +
                 string.Format(" -UseDBImport {0}", UseBulkDBImport ? 1 : 0) +
                 string.Format(" -Async {0}", asynchron ? 1 : 0);
             // -MaxThreads is passed only when positive, so zero or a negative count leaves the
@@ -225,24 +225,24 @@ namespace BeldeLix.Console.Solution.Configurators
                         if (String.IsNullOrEmpty(strBcpPath)) {
                             strBcpPath = solutionHelper.GetBcpPath(TraceHelper);
                         }
-                        args = args + " -BcpPath " + quotDble +   strBcpPath + quotDble +
-                                      "  -Database " + quotDble + this.AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase") + quotDble +
-                                      "  -DbLogin " + quotDble + solutionHelper.GetSqlServerLogin() + quotDble +
-                                      "  -DbPassword " + quotDble + solutionHelper.GetSqlServerPassword() + quotDble +
-                                      "  -DbConnectionStr " + quotDble +
+                        args = args + " -BcpPath " + quote +   strBcpPath + quote +
+                                      "  -Database " + quote + this.AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase") + quote +
+                                      "  -DbLogin " + quote + solutionHelper.GetSqlServerLogin() + quote +
+                                      "  -DbPassword " + quote + solutionHelper.GetSqlServerPassword() + quote +
+                                      "  -DbConnectionStr " + quote +
                                       solutionHelper.GetSqlInstanceString(this.DatabaseServer, this.SqlInstance, true) +
-                                      quotDble + " ";
+                                      quote + " ";
                         break;
                     case "AURORAPGSQL":
                         // For Aurora PostgreSQL the psql command always replaces any path passed
                         // in, and it travels in the same -BcpPath argument.
                         strBcpPath = solutionHelper.GetPSQLCmd();
-                        args = args + " -BcpPath " + quotDble + strBcpPath + quotDble + " ";
+                        args = args + " -BcpPath " + quote + strBcpPath + quote + " ";
                         args = args +
-                                      " -Database " + quotDble + this.AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase") + quotDble +
-                                      "  -DbLogin " + quotDble + solutionHelper.GetAuroraPostgreSQLLogin() + quotDble +
-                                      "  -DbPassword " + quotDble + solutionHelper.GetAuroraDbFolderPwd() + quotDble +
-                                      "  -DbConnectionStr " + quotDble + solutionHelper.GetPSQLString() + quotDble + " ";
+                                      " -Database " + quote + this.AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlbase") + quote +
+                                      "  -DbLogin " + quote + solutionHelper.GetAuroraPostgreSQLLogin() + quote +
+                                      "  -DbPassword " + quote + solutionHelper.GetAuroraDbFolderPwd() + quote +
+                                      "  -DbConnectionStr " + quote + solutionHelper.GetPSQLString() + quote + " ";
                         break;
                 }
             }
@@ -394,7 +394,7 @@ namespace BeldeLix.Console.Solution.Configurators
         private string SetTableSpaceLogging(string pstrLoggingMode) {
             string wTBSdat = FoldernameToImport + "_DAT";
             string wTBSidx = FoldernameToImport + "_IDX";
-            var cmdFile = false;
+            var useNologgingMode = false;
 
             var solutionHelper = new SolutionHelper(AdxSolution, XmlComposantRuntime, Cfg);
 
@@ -402,18 +402,18 @@ namespace BeldeLix.Console.Solution.Configurators
             string wSQLFile = AdxAdmSolution.AdxDirTmp + AdxAdmSolution.PfSeparator + "loggingmode.sql";
 
             if (this.SqlOtherFileGroup == "2") {
-                cmdFile = true;
+                useNologgingMode = true;
             }
 
-            if (!cmdFile) {
+            if (!useNologgingMode) {
                 if (this.Cfg.ContainsKey("config.solution.imports.usenologgingmode")) {
-                    // When TryParse fails, cmdFile is false, so an unparsable value means logging
-                    // stays unchanged.
-                    Boolean.TryParse(this.Cfg.GetValue("config.solution.imports.usenologgingmode"), out cmdFile);
+                    // When TryParse fails, useNologgingMode is false, so an unparsable value means
+                    // logging stays unchanged.
+                    Boolean.TryParse(this.Cfg.GetValue("config.solution.imports.usenologgingmode"), out useNologgingMode);
                 }
             }
 
-            if (DbType == "ORACLE" & cmdFile) {
+            if (DbType == "ORACLE" & useNologgingMode) {
                 TraceHelper.Info("Init " + DbType + " " + pstrLoggingMode + " mode ...");
                 // This result is overwritten below. A missing or unreadable adxora file does not
                 // stop the change; the default FOLDER_DAT / FOLDER_IDX names are used instead.
@@ -441,8 +441,8 @@ namespace BeldeLix.Console.Solution.Configurators
                 }
                 else {
                     TraceHelper.Info("Revert tables and indexes to logging mode ...");
-                    string wContent2 = RevertTablesToLoggingModeOracle();
-                    wResult = AdxAdmSolution.AdxSadfsqCli.PutFile(wSQLFile, wContent2);
+                    string wContent = RevertTablesToLoggingModeOracle();
+                    wResult = AdxAdmSolution.AdxSadfsqCli.PutFile(wSQLFile, wContent);
                     if (wResult != AdxServer.CST_RESPONSE_OK) {
                         TraceHelper.Error("Error while sending sql file : " + wResult + ". (LibAdm.SetTableSpaceLogging)");
                         return "ERR_CANT_WRITE_SQL_FILE";

@@ -31,9 +31,9 @@ namespace BeldeLix.Console.Solution.Configurators
 
 
             string tmpDir = GetX3RuntimeTmpDir(AdxAdmSolution.PfSeparator) + AdxAdmSolution.PfSeparator;
-            string tmpSpoolRemoteFile = tmpDir + GetTestUserFileName(pstrSchema, ".sql");
+            string tmpSqlRemoteFile = tmpDir + GetTestUserFileName(pstrSchema, ".sql");
             string tmpScriptRemoteFile = tmpDir + GetTestUserFileName(pstrSchema, AdxAdmSolution.Platform == ConfigCST.CST_UNIX ? ".sh" : ".cmd");
-            // tmpSpoolRemoteFile holds the SQL script; this is the file that script spools its
+            // tmpSqlRemoteFile holds the SQL script; this is the file that script spools its
             // rows into.
             string spoolFile = tmpDir + "user_" + pstrSchema + "_tablespaces.log";       // Remote spoolFile
             string localSpoolFile;
@@ -43,7 +43,7 @@ namespace BeldeLix.Console.Solution.Configurators
 
             // Make SQL query as File for tablespace checking.
             string sqlQuery = GetSchemaScriptOracle(pstrSchema, spoolFile);
-            string lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpSpoolRemoteFile, sqlQuery);
+            string lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpSqlRemoteFile, sqlQuery);
             if (lRetPut != AdxServer.CST_RESPONSE_OK)
             {
                 TraceHelper.Error("Error sending sql file for tablespace checking. " + lRetPut + " (LibAdm.RunVerifSchemaBaseOracle)");
@@ -110,7 +110,7 @@ namespace BeldeLix.Console.Solution.Configurators
 
             // -L makes sqlplus try the logon once and exit on failure rather than prompt for new
             // credentials, which would leave the remote run waiting.
-            sqlQuery = sqlQuery + "sqlplus -L " + lSolutionHelper.GetOracleSystemLogin() + "/" + lSolutionHelper.GetOracleSystemPwd() + " @" + tmpSpoolRemoteFile;
+            sqlQuery = sqlQuery + "sqlplus -L " + lSolutionHelper.GetOracleSystemLogin() + "/" + lSolutionHelper.GetOracleSystemPwd() + " @" + tmpSqlRemoteFile;
 
             if (AdxAdmSolution.Platform == ConfigCST.CST_UNIX)
             {
@@ -118,7 +118,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpScriptRemoteFile, sqlQuery);
                 if (lRetPut != AdxServer.CST_RESPONSE_OK)
                 {
-                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
                     TraceHelper.Error("Error sending command file for tablespace checking. " + lRetPut + " (LibAdm.RunVerifSchemaBaseOracle)");
                     return "ERR_CHECK_TABLESPACE";
                 }
@@ -126,7 +126,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 // Any text on stderr counts as failure, even when the call itself returned OK.
                 if ((lRetPut != AdxServer.CST_RESPONSE_OK) || (strErr != string.Empty))
                 {
-                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
                     TraceHelper.Error("Error sending command file for tablespace checking. " + lRetPut + " (LibAdm.RunVerifSchemaBaseOracle)" + Config.LocalPlatformBr + strErr);
                     return "ERR_CHECK_TABLESPACE";
                 }
@@ -139,7 +139,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpScriptRemoteFile, sqlQuery);
                 if (lRetPut != AdxServer.CST_RESPONSE_OK)
                 {
-                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
                     TraceHelper.Error("Error sending command file for tablespace checking. " + lRetPut + " (LibAdm.RunVerifSchemaBaseOracle)");
                     return "ERR_CHECK_TABLESPACE";
                 }
@@ -152,7 +152,7 @@ namespace BeldeLix.Console.Solution.Configurators
             if (!Config.GDEBUG)
             {
                 AdxAdmSolution.AdxSadfsqCli.DelFile(tmpScriptRemoteFile);
-                AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
             }
             // Error processing.
             if ((lRetPut != AdxServer.CST_RESPONSE_OK) || (strErr != string.Empty))
@@ -365,8 +365,8 @@ namespace BeldeLix.Console.Solution.Configurators
 
             string tmpDir = GetX3RuntimeTmpDir(AdxAdmSolution.PfSeparator) + AdxAdmSolution.PfSeparator;
 
-            string tmpSpoolRemoteFile = tmpDir + GetTestUserFileName(schemaName, ".sql");
-            // tmpSpoolRemoteFile is the SQL script; sqlcmd writes its results to this .log through
+            string tmpSqlRemoteFile = tmpDir + GetTestUserFileName(schemaName, ".sql");
+            // tmpSqlRemoteFile is the SQL script; sqlcmd writes its results to this .log through
             // -o.
             string spoolRemoteFile = tmpDir + GetTestUserFileName(schemaName, ".log");      
             string tmpScriptRemoteFile = tmpDir + GetTestUserFileName(schemaName, (AdxAdmSolution.Platform == ConfigCST.CST_UNIX ? ".sh" : ".cmd"));
@@ -390,10 +390,10 @@ namespace BeldeLix.Console.Solution.Configurators
             
             // Send SQL file for storage checking.            
             string TestUserSchemaScript = GetSchemaScriptSQLServer(schemaName, groupFile);
-            string lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpSpoolRemoteFile, TestUserSchemaScript);
+            string lRetPut = AdxAdmSolution.AdxSadfsqCli.PutFile(tmpSqlRemoteFile, TestUserSchemaScript);
             if (lRetPut != AdxServer.CST_RESPONSE_OK)
             {
-                TraceHelper.Error("Error while sending sql file for storage checking (" + tmpSpoolRemoteFile + ") : " + lRetPut + " (RunVerifSchemaBaseSqlServer)");
+                TraceHelper.Error("Error while sending sql file for storage checking (" + tmpSqlRemoteFile + ") : " + lRetPut + " (RunVerifSchemaBaseSqlServer)");
                 return "ERR_CHECK_FILEGROUP";
             }
 
@@ -442,7 +442,7 @@ namespace BeldeLix.Console.Solution.Configurators
             // each result row on one output line. On Windows -s * separates columns with '*'; on
             // Unix the default separator stays, and the parser splits on both.
             cmdStr = cmdStr + " -w 5000 -U " + lSolutionHelper.GetSqlServerLogin() + " -S " + sqlInstance + " ";
-            cmdStr = cmdStr + " -d " + SqlBase + " -i " + tmpSpoolRemoteFile + " -o " + spoolRemoteFile + " ";
+            cmdStr = cmdStr + " -d " + SqlBase + " -i " + tmpSqlRemoteFile + " -o " + spoolRemoteFile + " ";
             cmdStr = cmdStr + " -P \"" + SqlInternalPwd + "\" ";
             cmdStr = cmdStr + " -C ";
             cmdStr = cmdStr + (AdxAdmSolution.Platform == ConfigCST.CST_UNIX ? "; " : string.Empty);
@@ -460,11 +460,11 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (Config.GDEBUG)
                 {
                     // The password is masked before the command text goes into the trace.
-                    TraceHelper.Error("Error while sending file: " + tmpScriptRemoteFile + "  command: " + cmdStr.Replace(SqlInternalPwd, "<hidden>") + ". Check file " + tmpSpoolRemoteFile + ". (LibAdm.RunVerifSchemaBaseSqlServer)");
+                    TraceHelper.Error("Error while sending file: " + tmpScriptRemoteFile + "  command: " + cmdStr.Replace(SqlInternalPwd, "<hidden>") + ". Check file " + tmpSqlRemoteFile + ". (LibAdm.RunVerifSchemaBaseSqlServer)");
                 }
                 else
                 {
-                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                    AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
                 }
                 return "ERR_CHECK_TABLESPACE";
             }
@@ -481,7 +481,7 @@ namespace BeldeLix.Console.Solution.Configurators
             // the error branch below shows its content, and it is fetched afterwards.
             if (!Config.GDEBUG)
             {
-                AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSpoolRemoteFile);
+                AdxAdmSolution.AdxSadfsqCli.DelFile(tmpSqlRemoteFile);
                 AdxAdmSolution.AdxSadfsqCli.DelFile(tmpScriptRemoteFile);
             }
             // Error processing.
@@ -490,7 +490,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 TraceHelper.Error("Error launching sql file for storage checking. " + lRetPut + " (RunVerifSchemaBaseSqlServer)" + Config.LocalPlatformBr + strErr);
                 TraceHelper.Error(strOut);
                 TraceHelper.Error(strErr);
-                if (Config.GDEBUG) { TraceHelper.Error(tmpScriptRemoteFile); TraceHelper.Error(tmpSpoolRemoteFile); }
+                if (Config.GDEBUG) { TraceHelper.Error(tmpScriptRemoteFile); TraceHelper.Error(tmpSqlRemoteFile); }
                 new AdxAdmFileHelper(AdxAdmAdxInstall,TraceHelper).ShowFileContains(spoolRemoteFile);
 
                 // CVA-CONSOLE-14021 latest Version of Sqlserver not found

@@ -444,11 +444,11 @@ namespace BeldeLix.Console.Solution.Configurators
             string wRes;
             // Unlike UpdateAdxInstallsXml there is no break, so every matching component is
             // overwritten from the module XML.
-            foreach (IAdxComponent wAdxComp3 in AdxSolution.Components)
+            foreach (IAdxComponent wAdxComp in AdxSolution.Components)
             {
-                if (wAdxComp3.Name == XmlComposantApplication.DocumentElement.GetAttribute("name") && wAdxComp3.Type == XmlComposantApplication.DocumentElement.GetAttribute("type") && wAdxComp3.Family == XmlComposantApplication.DocumentElement.GetAttribute("family"))
+                if (wAdxComp.Name == XmlComposantApplication.DocumentElement.GetAttribute("name") && wAdxComp.Type == XmlComposantApplication.DocumentElement.GetAttribute("type") && wAdxComp.Family == XmlComposantApplication.DocumentElement.GetAttribute("family"))
                 {
-                    wAdxComp3.FromXml(XmlComposantApplication);
+                    wAdxComp.FromXml(XmlComposantApplication);
                 }
             }
 

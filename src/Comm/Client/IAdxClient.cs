@@ -44,7 +44,7 @@ namespace BeldeLix.Console.Comm.Client
         string PutFile(string remotePath, string content);
         string PutFile(string remotePath, string content, string encoding);
         string CopyFile(string localPath, string remotePath);
-        string CopyFile(string localPath, string remotePath, bool flag);
+        string CopyFile(string localPath, string remotePath, bool asSudoer);
         string GetFile(string remotePath, string localPath);
         string GetFile(string remotePath, out byte[] content);
         string ReadFile(string path, out string content);
