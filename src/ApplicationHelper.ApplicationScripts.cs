@@ -413,7 +413,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				finally
 				{
 					if (swADXCfg != null)
-						((IDisposable) swADXCfg).Dispose();
+						swADXCfg.Dispose();
 				}
 				TraceHelper.Info("Creation of '" + RemoteMainFolderDir + pfSep + "X3APPLI.ini" + "' done.");
 			}
@@ -429,7 +429,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		/// <remarks>Attention la syntaxe du script est bien "comme elle".</remarks>
 		private string GetADXSysRolesScript()
 		{
-			string scriptRole =
+			return
 				  "DEFINE DOSSREF=" + ParentFldNameMain + "                                         \r\n" +
 				  "                                                                            \r\n" +
 				  "CREATE ROLE &DOSSREF._ADX_SYS;                                              \r\n" +
@@ -490,7 +490,6 @@ namespace BeldeLix.Console.Solution.Configurators
 				  "                                                                            \r\n" +
 				  "                                                                            \r\n" +
 				  "exit                                                                        \r\n";
-			return scriptRole;
 		}
 
 		/// <summary>

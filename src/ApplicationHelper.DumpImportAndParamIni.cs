@@ -554,7 +554,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 Encoding encoding = solutionHelper.RuntimeSuperiorOrEqualsToR095() ? Encoding.UTF8 : Encoding.Default;
                 using (StreamReader sr = new StreamReader(wRepWrk + Config.LocalPlatformSep + @"PARAM.ini", encoding))
                 {
-                    using (StreamWriter sw = new StreamWriter(System.Convert.ToString(wRepWrk + Config.LocalPlatformSep + @"PARAM.tmp"), false, encoding))
+                    using (StreamWriter sw = new StreamWriter(wRepWrk + Config.LocalPlatformSep + @"PARAM.tmp", false, encoding))
                     {
                         sw.NewLine = "\n"; // on set la valeur ici on a la main sur le fonctionnement NewLine
                         string lp;

@@ -231,9 +231,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		/// <param name="language">language of message</param>
 		private int InitConsoleFoldersSupervisor(string language)
 		{
-			int res = -1;
-			res = InitConsole(language, "INSTALL:AINSTALL");
-			return res;
+			return InitConsole(language, "INSTALL:AINSTALL");
 		}
 
 		/// <summary>
@@ -243,9 +241,7 @@ namespace BeldeLix.Console.Solution.Configurators
 		/// <returns>Call res : {-1 call error, 0 call ok, 1 call code error}</returns>
 		private int InitConsole(string language)
 		{
-			int res = -1;
-			res = InitConsole(language, "AINSTCONS:INIT_CONSOLE");
-			return res;
+			return InitConsole(language, "AINSTCONS:INIT_CONSOLE");
 		}
 
 		/// <summary>

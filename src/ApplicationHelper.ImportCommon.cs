@@ -371,7 +371,7 @@ namespace BeldeLix.Console.Solution.Configurators
 					wRepFilplat = overrideSourceFolder;
 				}
 
-				var errorsFullpath = wRepFilplat + sep + baseFileName + "-errors.tra"; ;
+				var errorsFullpath = wRepFilplat + sep + baseFileName + "-errors.tra";
 				var psFullPath = wRepFilplat + sep + baseFileName + ".ps1";
 
 				var psFileContent = ParseHelper.ReadResource(typeof(ModuleSolution), "BeldeLix.Console.Solution.Configurators._adxcreatesrf.ps1");

@@ -96,8 +96,7 @@ namespace BeldeLix.Console.Solution.Configurators
             bool trigger = (progressCounter > 0 && isNumberToDivide);
             if (progressCounter == totalCount)
             {
-                trigger = true;
-                return trigger;
+                return true;
             }
 
             //if the total count can´t be divided in the group By equally and we are in the last group then wait for the last table
@@ -375,10 +374,9 @@ namespace BeldeLix.Console.Solution.Configurators
                     string wSqlPort = AdxSolution.ComponentDatabase.GetStringValue("database.adonix.sqlport");
                     // -p is added only when a port is set. The _Misc_pgsql.sql file is not checked
                     // for existence.
-                    string echoUserPwd = passwd + "\"" + solutionHelper.GetPSQLCmd() + "\" -h " + solutionHelper.GetPSQLString() + " "
+                    sqlCommand = passwd + "\"" + solutionHelper.GetPSQLCmd() + "\" -h " + solutionHelper.GetPSQLString() + " "
                         + (string.IsNullOrEmpty(wSqlPort) ? "" : " -p " + wSqlPort + " ")
                         + "-d " + SqlBase + " -U " + solutionHelper.GetAuroraPostgreSQLLogin() + " -f \"" + wRepFilplat + pfSep + _MainFldName + "_Misc_pgsql.sql" + "\" ";    //  Use PGSQL SQL file
-                    sqlCommand = echoUserPwd;
                     sqlFilename = wRepFilplat + pfSep + _MainFldName + "_Misc_pgsql.sql";
                     break;
                 default:

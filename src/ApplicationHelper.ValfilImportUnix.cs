@@ -278,7 +278,7 @@ namespace BeldeLix.Console.Solution.Configurators
 
                 default:
                     TraceHelper.Error($"Unknown database type: {DbType}. (LibAdm.RunValfilImportFolderUnix)");
-                    return "ERR_UNKNOWN_DATABASE_TYPE"; ;
+                    return "ERR_UNKNOWN_DATABASE_TYPE";
             }
 
             strCr = AdxAdmSolution.AdxSadfsqCli.RunUnixCmd(runCmd, false, out strOut, out outerr);
@@ -345,7 +345,7 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // UNIX servers run the script with PowerShell Core, the others with Windows
                 // PowerShell.
-                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsCoreScriptFile(remoteListSequencesFile ?? "", argPs, out strOut, out outerr);
+                strCr = AdxAdmSolution.AdxSadfsqCli.RunPsCoreScriptFile(remoteListSequencesFile, argPs, out strOut, out outerr);
             }
             else
             {
@@ -544,7 +544,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 // last run.
                 scriptWriter.Write("> \"$output_file\"  # Empty the output file if it exists\n");
 
-                var formattedTables = string.Join(" ", tablesList.Select(t => $"{t}"));
+                var formattedTables = string.Join(" ", tablesList);
                 scriptWriter.Write("\n");
                 scriptWriter.Write($"TABLES=\"{formattedTables}\"\n");
                 scriptWriter.Write("\n");

@@ -44,7 +44,7 @@ namespace BeldeLix.Console.Solution.Configurators
                     // The reply timeout is in milliseconds and integer division truncates. For
                     // example, 7,200,000 ms gives 120 min, logged as "2h 0min", and 119,999 ms
                     // gives 1 min.
-                    var timeout = (int)(AdxAdmSolution.AdxSadfsqCli.GetReplyTimeout() / 1000 / 60);     // min
+                    var timeout = AdxAdmSolution.AdxSadfsqCli.GetReplyTimeout() / 1000 / 60;     // min
                     var hours = 0;
                     var min = timeout;
                     if (timeout >= 60) {
@@ -616,8 +616,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 return "ERR_CANT_LAUNCH_SQL_FILE";
             }
 
-            string wRet = string.Empty;
-            wRet = "NOOK";
+            string wRet = "NOOK";
             StringReader reader = new StringReader(wCmdOut);
             string valueLine = reader.ReadLine();
             while (valueLine != null) {

@@ -629,7 +629,7 @@ namespace BeldeLix.Console.Solution.Configurators
                             TraceHelper.Error("Storage is not online :  (LibAdm.RunVerifSchemaBaseSqlServer)");
                             TraceHelper.Error(str);
                             TraceHelper.Error("Database filegroups check failed.  (LibAdm.RunVerifSchemaBaseSqlServer)");
-                            if (Config.GDEBUG) { TraceHelper.Error(strLine); };
+                            if (Config.GDEBUG) { TraceHelper.Error(strLine); }
                             return "ERR_FILEGROUP_CREATION";
                         }
                     }

@@ -634,8 +634,7 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // In command-line and interactive modes the error is also shown to the user.
                 // "throw;" then rethrows with the original stack trace.
-                var runMode = Trace.RunMode;
-                switch (runMode)
+                switch (Trace.RunMode)
                 {
                     case Trace.RunningMode.COMMAND_LINE:
                     case Trace.RunningMode.INTERACTIF:

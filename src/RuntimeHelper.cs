@@ -126,8 +126,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 TraceHelper.Error($"Error while retrieving value for WINDIR : {wWindir}. (LibAdm.SetupRegistry)");
                 return "ERR_ADDING_SERVICE";
             }
-            parmString = $"{wWindir}\\system32\\cmd.exe";
-            string wCmdExe = parmString;
+            string wCmdExe = $"{wWindir}\\system32\\cmd.exe";
 
             StringWriter ftxt = new StringWriter();
             ftxt.WriteLine(RegistryHeader);
