@@ -484,15 +484,15 @@ namespace BeldeLix.Console.Solution.Configurators
 			switch (DbType?.ToUpper())
 			{
 				case "ORACLE":
-					dbType = 3;
+					dbType = (int)DatabaseType.ORACLE;
 					break;
 
 				case "SQLSERVER":
 				case "AZUREPOOL":
-					dbType = 5;
+					dbType = (int)DatabaseType.SQLSERVER;
 					break;
 				case "AURORAPGSQL":
-					dbType = 8;
+					dbType = (int)DatabaseType.AURORAPGSQL;
 					break;
 			}
 

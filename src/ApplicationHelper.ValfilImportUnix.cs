@@ -17,7 +17,6 @@ using static BeldeLix.Console.Solution.Configurators.ApplicationHelper;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using static BeldeLix.Console.Comm.SolutionHelper;
-using Databasetype = BeldeLix.Console.Solution.Configurators.ApplicationHelper.DatabaseType;
 using BeldeLix.Console.Common.Filereader.BusinessRules;
 
 namespace BeldeLix.Console.Solution.Configurators
@@ -78,9 +77,9 @@ namespace BeldeLix.Console.Solution.Configurators
             {
                 // On AURORAPGSQL a failed runtime connection is only logged, and the import goes
                 // on. Every other type returns the connection error.
-                if (DbType?.ToUpper() == $"{Databasetype.AURORAPGSQL}")
+                if (DbType?.ToUpper() == $"{DatabaseType.AURORAPGSQL}")
                 {
-                    TraceHelper.Error(@$"TODO: POSTGRESQL => We ignore the Connection Error on {Databasetype.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
+                    TraceHelper.Error(@$"TODO: POSTGRESQL => We ignore the Connection Error on {DatabaseType.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
                 }
                 else
                 {
@@ -147,11 +146,11 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (checkResult == ErrorLevel.StopProcess_Traces)
                 {
                     TraceHelper.Error($"Database loading encountered some errors: process stopped: {checkResult} - Last table: {table}");
-                    if (DbType?.ToUpper() != $"{Databasetype.AURORAPGSQL}")
+                    if (DbType?.ToUpper() != $"{DatabaseType.AURORAPGSQL}")
                     {
                         break;
                     }
-                    TraceHelper.Error(@$"{checkResult} - TODO: POSTGRESQL => We ignore the {checkResult} on {Databasetype.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
+                    TraceHelper.Error(@$"{checkResult} - TODO: POSTGRESQL => We ignore the {checkResult} on {DatabaseType.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
                     checkResult = ErrorLevel.OK;
                 }
             }
@@ -161,13 +160,13 @@ namespace BeldeLix.Console.Solution.Configurators
             TraceHelper.Info(string.Format("{0:0000}/{1:0000} tables loaded - {2:00}%  - End of database load. (LibAdm.RunValfilImportFolderUnix)", tableCount, totalTablecount, progressionPourcent));
             if (checkResult == ErrorLevel.StopProcess_Traces)
             {
-                if (DbType?.ToUpper() != $"{Databasetype.AURORAPGSQL}")
+                if (DbType?.ToUpper() != $"{DatabaseType.AURORAPGSQL}")
                 {
                     AdxAdmSolution.AdxSadfsqCli.SetDefaultTimeout();
                     SetTableSpaceLogging("Logging");
                     return "ERR_VALFIL";
                 }
-                TraceHelper.Error(@$"{checkResult} - TODO: POSTGRESQL => We ignore the ERR_VALFIL on {Databasetype.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
+                TraceHelper.Error(@$"{checkResult} - TODO: POSTGRESQL => We ignore the ERR_VALFIL on {DatabaseType.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
             }
 
             resultCheck = LaunchScriptSequencesUnix(UnixSp, wRepFilplat);
@@ -184,16 +183,16 @@ namespace BeldeLix.Console.Solution.Configurators
                 // it off. AURORAPGSQL and any unlisted type still run the dump import.
                 switch (DbType?.ToUpper())
                 {
-                    case nameof(Databasetype.ORACLE):
+                    case nameof(DatabaseType.ORACLE):
                         performCheckValFilImportBAK = true;
                         break;
 
-                    case nameof(Databasetype.AZUREPOOL):
-                    case nameof(Databasetype.SQLSERVER):
+                    case nameof(DatabaseType.AZUREPOOL):
+                    case nameof(DatabaseType.SQLSERVER):
                         performCheckValFilImportBAK = !MultiThreadsMode;
                         break;
 
-                    case nameof(Databasetype.AURORAPGSQL):
+                    case nameof(DatabaseType.AURORAPGSQL):
                         TraceHelper.Error($"TODO: {DbType}. (LibAdm.RunValfilImportFolderUnix)");
                         break;
                 }
@@ -229,9 +228,9 @@ namespace BeldeLix.Console.Solution.Configurators
             // WNG_CHECK_VALFILS.
             if (checkResult == ErrorLevel.StopProcess_Traces)
             {
-                if (DbType?.ToUpper() == $"{Databasetype.AURORAPGSQL}")
+                if (DbType?.ToUpper() == $"{DatabaseType.AURORAPGSQL}")
                 {
-                    TraceHelper.Error($@"{checkResult} - TODO: POSTGRESQL => We ignore the ERR_CHECK_VALFILS on {Databasetype.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
+                    TraceHelper.Error($@"{checkResult} - TODO: POSTGRESQL => We ignore the ERR_CHECK_VALFILS on {DatabaseType.AURORAPGSQL} for the moment (RunValfilImportFolderUnix)");
                     return "WNG_CHECK_VALFILS";
                 }
                 else
@@ -260,19 +259,19 @@ namespace BeldeLix.Console.Solution.Configurators
             TraceHelper.Info($"Launching {cmd} ...");
             switch (DbType?.ToUpper())
             {
-                case nameof(Databasetype.ORACLE):
+                case nameof(DatabaseType.ORACLE):
                     // The decrypted password is the script's only argument. Oracle uses the system
                     // password, the other types the internal one. Both stdout and stderr go to the
                     // .tra file beside the script.
                     runCmd = $"{ wRepFilplat}{pfSep}{cmd} {AdxServer.DecryptPasswd(AdxSolution.ComponentDatabase.GetStringValue("database.software.sqlsystempwd"))} > {wRepFilplat}{pfSep}{tra} 2>&1";
                     break;
 
-                case nameof(Databasetype.AZUREPOOL):
-                case nameof(Databasetype.SQLSERVER):
+                case nameof(DatabaseType.AZUREPOOL):
+                case nameof(DatabaseType.SQLSERVER):
                     runCmd = $"{ wRepFilplat}{pfSep}{cmd} {AdxServer.DecryptPasswd(AdxSolution.ComponentDatabase.GetStringValue("database.software.sqlinternalpwd"))} > {wRepFilplat}{pfSep}{tra} 2>&1";
                     break;
 
-                case nameof(Databasetype.AURORAPGSQL):
+                case nameof(DatabaseType.AURORAPGSQL):
                     runCmd = $"{ wRepFilplat}{pfSep}{cmd} {AdxServer.DecryptPasswd(AdxSolution.ComponentDatabase.GetStringValue("database.software.sqlinternalpwd"))} > {wRepFilplat}{pfSep}{tra} 2>&1";
                     break;
 
@@ -586,7 +585,7 @@ namespace BeldeLix.Console.Solution.Configurators
                 if (OriginalSize)
                 {
                     scriptWriter.Write("INITIALSTORAGE=`awk '{if(NR==4) print $2}' " + $"{wFldDirImport}/FIL/" + "${TABLE}.srf`\n");
-                    scriptWriter.Write(" " + valfilCmd + " " + (valfilVerbose ? "-h" : "-s") + " " + (DbType == $"{Databasetype.ORACLE}" ? "-t3" : "") + "  -o " + "\"Storage (Initial $INITIALSTORAGE)\"  " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
+                    scriptWriter.Write(" " + valfilCmd + " " + (valfilVerbose ? "-h" : "-s") + " " + (DbType == $"{DatabaseType.ORACLE}" ? "-t3" : "") + "  -o " + "\"Storage (Initial $INITIALSTORAGE)\"  " + folderToImport + " " + $"${{TABLE}}" + $" >> {wFldDirImport}/FIL/" + "${TABLE}.tra\n");
                 }
                 else
                 {
