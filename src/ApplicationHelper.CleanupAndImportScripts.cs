@@ -504,7 +504,7 @@ namespace BeldeLix.Console.Solution.Configurators
                             break;
                         case "AZUREPOOL":
                         case "SQLSERVER":
-                            //Other groups of files enabled if parameter 47 cr√©ations, data files placed in several file groups is valued with 2
+                            //Other groups of files enabled if parameter 47 créations, data files placed in several file groups is valued with 2
                             string wDelFil = "NO";
                             // Only the value "2" turns on the extra file groups, and then YES is
                             // passed as the fourth batch argument.
@@ -927,7 +927,7 @@ namespace BeldeLix.Console.Solution.Configurators
         }
         #region Utils
         /// <summary>
-        /// Return sivge folder path using path separator in entry.
+        /// Return SVG folder path using path separator in entry.
         /// </summary>
         /// <returns> Path to the WSVG folder</returns>
         private string GetSVGFolderPath(string pfSeparator)

@@ -417,7 +417,7 @@ namespace BeldeLix.Console.Solution.Configurators
     /// <param name="localHttpdConfFile">Nom du fichier httpd.conf </param>
     /// <param name="apacheMinorVersion">Microversion du serveur apache</param>
     /// <param name="compBusObj">objet contenant les informations de la configuration du busobj</param>
-    /// <returns>Text de la cinfiguration de l'alias</returns>
+    /// <returns>Text de la configuration de l'alias</returns>
     private string AddApacheAlias(string localHttpdConfFile, int apacheMinorVersion, ref IAdxComponent compBusObj, string platformBr)
     {
       // This overwrites the HttpAlias property on every call, for example "/Lornetro_S1" for

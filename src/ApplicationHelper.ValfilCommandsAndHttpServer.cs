@@ -403,7 +403,7 @@ namespace BeldeLix.Console.Solution.Configurators
             // Is there any error occurs
             var isError = false;
             IAdxComponent componentRef = null;
-            string bUseLogFormat = null;
+            string boProxyPass = null;
             // XmlComposantApplication is not the Solution.AdxSolution with a FromXml() method up
             IAdxComponent appComponent = CAdxComponentFactory.GetAdxComponentFromType("APPLICATION", true, Cfg);
             appComponent.FromXml(XmlComposantApplication);
@@ -546,7 +546,7 @@ namespace BeldeLix.Console.Solution.Configurators
                     // Next bloc useless for XML AdxApr
                     XmlComposantApplication.DocumentElement.AppendChild(XmlComposantApplication.CreateElement("application.bo.proxypass"));
                 }
-                XmlComposantApplication.SelectSingleNode("/module/" + "application.bo.proxypass").InnerText = bUseLogFormat;
+                XmlComposantApplication.SelectSingleNode("/module/" + "application.bo.proxypass").InnerText = boProxyPass;
                 if (XmlComposantApplication.SelectSingleNode("/module/" + "application.bo.systeme") == null)
                 {
                     // Next bloc useless for XML AdxApr

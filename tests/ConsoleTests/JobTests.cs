@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ConsoleTests
 {
-    /// <summary>One test a job of shared/jobs.md, each run through the start on the demo host.</summary>
+    /// <summary>One test an action, each run through the start on the demo host.</summary>
     [Collection("demo host")]
     public class JobTests
     {
