@@ -482,7 +482,7 @@ namespace BeldeLix.Console.Solution.Configurators
 			// %%~ni is the file name without its extension, so ABC.viw leads to del ABC.*, which
 			// removes every file sharing that base name.
 			strRetValue += @"for %%i in (*.viw) do del /q /f %%~ni.*" + "\r\n";
-			strRetValue = strRetValue + string.Empty + "\r\n";
+			strRetValue = strRetValue + "\r\n";
             			
 			return strRetValue;
 		}
@@ -549,7 +549,7 @@ namespace BeldeLix.Console.Solution.Configurators
 				// deleting first would leave nothing to pass to valfil.
 				strRetValue = strRetValue + "for %%i in (*.viw) do valfil.exe -d " + FoldernameToImport + @" %%~ni" + "\r\n";
 				strRetValue += @"for %%i in (*.viw) do del /q /f %%~ni.*" + "\r\n";
-				strRetValue = strRetValue + string.Empty + "\r\n";
+				strRetValue = strRetValue + "\r\n";
 				// Both platform branches return the same built string.
 				return strRetValue;
 			}

@@ -398,7 +398,7 @@ ORDER BY
             // The user must have a server login with the same name as the schema, be a SQL user
             // and have database access. The LEFT JOIN keeps roles that have no permission on the
             // schema.
-            return string.Empty + string.Empty + "\r\n" +
+            return "\r\n" +
         "select " + "\r\n" +
         "\too.name," + "\r\n" +
         "\tyy3.name," + "\r\n" +
@@ -420,7 +420,7 @@ ORDER BY
         "\tand tt.hasdbaccess=1" + "\r\n" +
         "\tand tt.islogin=1" + "\r\n" +
         "\tand tt.issqluser=1" + "\r\n" +
-        string.Empty + "\r\n";
+        "\r\n";
         }
 
         /// <summary>

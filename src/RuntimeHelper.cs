@@ -482,10 +482,9 @@ namespace BeldeLix.Console.Solution.Configurators
             if (string.IsNullOrEmpty(str)) return result;
             foreach (char c in str.ToCharArray())
             {
-                // The second test is a constant literal and is always true, so a ",00," separator
-                // goes before every character except the first. Example: "C:" gives 43,00,3a, and
-                // the tail below turns it into 43,00,3a,00,00,00.
-                if (!string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(",00,"))
+                // A ",00," separator goes before every character except the first. Example: "C:"
+                // gives 43,00,3a, and the tail below turns it into 43,00,3a,00,00,00.
+                if (!string.IsNullOrEmpty(result))
                 {
                     result += ",00,";
                 }
